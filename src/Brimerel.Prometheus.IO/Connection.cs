@@ -28,8 +28,8 @@ namespace Brimerel.Prometheus.IO
         }
 
         /// <summary>
-        /// Create the socket: UDP bound to myEndPoint, a TCP listener when the remote end point is
-        /// none or any with port 0, a TCP client otherwise.
+        /// Create the socket: UDP bound to myEndPoint, a TCP listener (listening at once) when the
+        /// remote end point is none or any with port 0, a TCP client otherwise.
         /// </summary>
         public Connection(IIoNode controller, CommandQueue replyQueue, ICommandInterpreter commandInterpreter,
             IPEndPoint myEndPoint, IPEndPoint remoteEndPoint, bool isUdp, string name)
@@ -48,6 +48,10 @@ namespace Brimerel.Prometheus.IO
                 {
                     Socket.Bind(myEndPoint);
                     myEndPoint = (IPEndPoint)Socket.LocalEndPoint;
+                }
+                if (m_isServer)
+                {
+                    Socket.Listen(Backlog);
                 }
             }
             catch
@@ -192,7 +196,6 @@ namespace Brimerel.Prometheus.IO
         {
             if (m_isServer)
             {
-                Socket.Listen(Backlog);
                 m_pendingAccept = Pending(Socket.BeginAccept(null, null));
             }
             else if (m_isUdp || m_connected)
