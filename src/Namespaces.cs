@@ -15,3 +15,67 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.Base
 namespace Brimerel.Prometheus.Manager.Remoting
 {
 }
+
+namespace Brimerel.Prometheus.Cmd.Acquisition.Prepare
+{
+}
+
+namespace Brimerel.Prometheus.Cmd.Acquisition.ZeroNoise
+{
+}
+
+namespace Brimerel.Prometheus.Cmd.Net.InstrumentRegistry
+{
+}
+
+namespace Brimerel.Prometheus.Cmd.Net.RemoteRegistry
+{
+}
+
+namespace Brimerel.Prometheus.Com.LibDC
+{
+}
+
+namespace Brimerel.Prometheus.Device
+{
+}
+
+namespace Brimerel.Prometheus.Device.BreakpointScans
+{
+}
+
+namespace Brimerel.Prometheus.Device.FileTransfer
+{
+}
+
+namespace Brimerel.Prometheus.Device.QueryTableEntries
+{
+}
+
+namespace Brimerel.Prometheus.Exactive.Structure
+{
+}
+
+namespace Brimerel.Prometheus.IO.ZeroNoise
+{
+}
+
+namespace Brimerel.Prometheus.Licensing
+{
+}
+
+namespace Brimerel.Prometheus.Manager.Licensing
+{
+}
+
+namespace Brimerel.Prometheus.Service.Database
+{
+}
+
+namespace Brimerel.Prometheus.Studio.Business
+{
+}
+
+namespace Brimerel.Prometheus.Studio.External.Swift.Zip
+{
+}

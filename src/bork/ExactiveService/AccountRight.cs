@@ -6,6 +6,12 @@ namespace Brimerel.Prometheus.Service
 {
     internal static class AccountRight
     {
+        internal const string SE_SERVICE_LOGON_RIGHT = "SeServiceLogonRight";
+        internal const string SE_DENY_INTERACTIVE_LOGON_RIGHT = "SeDenyInteractiveLogonRight";
+        internal const string SE_DENY_NETWORK_LOGON_RIGHT = "SeDenyNetworkLogonRight";
+        internal const string SE_DENY_BATCH_LOGON_RIGHT = "SeDenyBatchLogonRight";
+        internal const string SE_DENY_REMOTE_INTERACTIVE_LOGON_RIGHT = "SeDenyRemoteInteractiveLogonRight";
+
         // ObjectAttributes is
         // uint  Length
         // IntPtr RootDirectory
