@@ -12,10 +12,6 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.Base
 {
 }
 
-namespace Brimerel.Prometheus.Manager.Remoting
-{
-}
-
 namespace Brimerel.Prometheus.Cmd.Acquisition.Prepare
 {
 }
