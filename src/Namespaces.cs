@@ -75,3 +75,7 @@ namespace Brimerel.Prometheus.Studio.Business
 namespace Brimerel.Prometheus.Studio.External.Swift.Zip
 {
 }
+
+namespace Brimerel.Prometheus.Cmd.Net.InstrumentRequest
+{
+}

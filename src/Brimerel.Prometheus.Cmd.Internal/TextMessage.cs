@@ -71,7 +71,7 @@ namespace Brimerel.Prometheus.Cmd.Internal
 
         /// <summary>
         /// The class of the message without flags, as one of the categories a log shows:
-        /// Silent, FinestDetailed, Detailed, Logging, Info, IncorrectOperation, Error or Fatal.
+        /// Silent, FinestDetailed, Logging, Info, IncorrectOperation, Error or Fatal.
         /// </summary>
         public MessageClass VisibleClass
         {
@@ -82,11 +82,10 @@ namespace Brimerel.Prometheus.Cmd.Internal
                 {
                     case MessageClass.Silent:
                     case MessageClass.FinestDetailed:
-                    case MessageClass.Detailed:
                     case MessageClass.Fatal:
                         return level;
+                    case MessageClass.Detailed:
                     case MessageClass.Debug:
-                        return MessageClass.Detailed;
                     case MessageClass.Logging:
                     case MessageClass.Support:
                         return MessageClass.Logging;

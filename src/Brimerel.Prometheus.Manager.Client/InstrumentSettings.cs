@@ -39,12 +39,21 @@ namespace Brimerel.Prometheus.Manager.Client
 
         public long MacAddress { get; set; }
 
-        public IPAddress NetworkAddress { get; set; }
+        /// <summary>
+        /// The instrument's address, kept as its bytes so that any address instance can be sent.
+        /// </summary>
+        public IPAddress NetworkAddress
+        {
+            get { return m_networkAddress == null ? null : new IPAddress(m_networkAddress); }
+            set { m_networkAddress = value == null ? null : value.GetAddressBytes(); }
+        }
 
         public int MaxAuditRecordLength { get; set; }
 
         public string PublicName { get; set; }
 
         public string Properties { get; set; }
+
+        private byte[] m_networkAddress;
     }
 }

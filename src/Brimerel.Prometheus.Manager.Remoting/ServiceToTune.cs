@@ -107,7 +107,9 @@ namespace Brimerel.Prometheus.Manager.Remoting
         public void Connect(int id, string instrumentName, uint instrumentVersion, IPAddress instrumentAddress,
             int allConnections, int controlConnections)
         {
-            Call("Connect", tune => tune.Connect(id, instrumentName, instrumentVersion, instrumentAddress,
+            // a copy, since the framework's read-only addresses (IPAddress.Any, ...) cannot be serialized
+            IPAddress address = instrumentAddress == null ? null : new IPAddress(instrumentAddress.GetAddressBytes());
+            Call("Connect", tune => tune.Connect(id, instrumentName, instrumentVersion, address,
                 allConnections, controlConnections));
         }
 

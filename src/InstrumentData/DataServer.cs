@@ -17,6 +17,7 @@ using Brimerel.Prometheus.Service.IO;
 
 namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 {
+    using Urgent = Brimerel.Prometheus.Cmd.Net.Urgent;
     class DataServer: TcpServer
     {
         private static long m_maxRequest = 16777216L;
@@ -224,7 +225,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                 }
             }
 
-            Enqueue(new DataReply(connection, command.Id, status));
+            Enqueue(new DataReply(connection, command.RequestId, status));
             if (xcalibur ||  !string.IsNullOrEmpty(m_rawFileHeaderParser.RawFileName))
             {
                 CoreServer.Queue.Enqueue(new TextMessage(connection, "Starting acquisition" + (resultMessage == null ? "" : ": " + resultMessage), messageClass));
@@ -304,7 +305,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
             m_lastScanMessage = null;
             m_lastAnalogMessage = null;
 
-            Enqueue(new DataReply(connection, command.Id, status));
+            Enqueue(new DataReply(connection, command.RequestId, status));
             CoreServer.Queue.Enqueue(new TextMessage(connection, "Stopping acquisition" + (resultMessage == null ? "" : ": " + resultMessage), messageClass));
         }
 
@@ -423,7 +424,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                 command.SharedMemory.DecrementUsers();
             }
 
-            Enqueue(new DataReply(connection, command.Id, status));
+            Enqueue(new DataReply(connection, command.RequestId, status));
 
             string message = "Storing acquisition scan" + (errorDescription == null ? "" : ": " + errorDescription);
             if (message != m_lastScanMessage)
@@ -464,7 +465,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 
             string errorDescription;
             ReplyStatus status = WriteContent(command.TraceInfo, out errorDescription);
-            Enqueue(new DataReply(connection, command.Id, status));
+            Enqueue(new DataReply(connection, command.RequestId, status));
 
             string message = "Storing acquisition analog traces" + (errorDescription == null ? "" : ": " + errorDescription);
             if (message != m_lastAnalogMessage)

@@ -15,7 +15,7 @@ using Brimerel.Prometheus.Manager.Client.OfflineConfiguration;
 using Brimerel.Prometheus.Manager.Com;
 using Microsoft.Win32;
 using Brimerel.Prometheus.Cmd;
-using Brimerel.Prometheus.Service.Core.Server;
+using static Brimerel.Prometheus.Service.Core.Server;
 using Brimerel.Prometheus.Cmd.Internal;
 using Brimerel.Prometheus.Cmd.Net.Urgent;
 
@@ -271,7 +271,7 @@ namespace Brimerel.Prometheus.Service
                     {
                         if (subKey.StartsWith("Brimerel Exactive", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            if (subKey == Constants.ServerDisplayName(1))
+                            if (string.Equals(subKey, Constants.ServerDisplayName(1), StringComparison.InvariantCultureIgnoreCase))
                             {
                                 list[1] = true;
                             }

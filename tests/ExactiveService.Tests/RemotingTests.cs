@@ -113,13 +113,31 @@ namespace ExactiveService.Tests
         {
             public readonly Guid Guid = Guid.NewGuid();
             public readonly BlockingCollection<string> Calls = new BlockingCollection<string>();
+            public readonly BlockingCollection<IdInstrumentSettings> Gains = new BlockingCollection<IdInstrumentSettings>();
 
             public override object InitializeLifetimeService() => null;
+
+            /// <summary>
+            /// The next call that starts with the text, within 10 s; earlier other calls are dropped.
+            /// </summary>
+            public string Next(string start)
+            {
+                string call;
+                while (Calls.TryTake(out call, 10000))
+                {
+                    if (call.StartsWith(start))
+                    {
+                        return call;
+                    }
+                }
+                throw new TimeoutException(start);
+            }
+
             public bool NopTune(Guid guid) => guid == Guid;
             public void Log(int id, long creationTime, string instrumentName, string message, int messageClass, bool instrumentGenerated, CallerInfo callerInfo) => Calls.Add(message);
             public void BootpAddressRange(string addressRange) => Calls.Add("BootpAddressRange " + addressRange);
             public void InstrumentLoss(int id) => Calls.Add("InstrumentLoss " + id);
-            public void InstrumentGain(IdInstrumentSettings settings) => Calls.Add("InstrumentGain " + settings.Id);
+            public void InstrumentGain(IdInstrumentSettings settings) => Gains.Add(settings);
             public void Death(int id) => Calls.Add("Death " + id);
             public void Connect(int id, string instrumentName, uint instrumentVersion, IPAddress instrumentAddress, int allConnections, int controlConnections) => Calls.Add("Connect " + instrumentName);
             public void TreeData(int id, ControlSubscriber subscriber, ControlTreeData[] dataList) => Calls.Add("TreeData " + dataList.Length);

@@ -74,7 +74,7 @@ namespace Brimerel.Prometheus.Service.Core
 
         internal delegate void EndAcquisitionDelegate(Server server);
 
-        internal struct ServerSettings : IIdInstrumentSettings, IInstrumentSettings, StandardPath.IAccessor
+        internal struct ServerSettings : IIdInstrumentSettings, IInstrumentSettings, FileIO.StandardPath.IAccessor
         {
             public DieDelegate DieCallback;
             public ConnectDelegate ConnectCallback;

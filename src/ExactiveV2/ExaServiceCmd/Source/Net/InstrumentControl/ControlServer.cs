@@ -21,7 +21,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
     private Connection m_newCandidate = null;
     private Encoding m_encoder = Brimerel.Prometheus.Cmd.ServiceCommand.Encoding;
 
-    public ControlServer(Service.IO.IoNode ioNode, Service.Core.Server coreServer, int port)
+    public ControlServer(global::Brimerel.Prometheus.Service.IO.IoNode ioNode, global::Brimerel.Prometheus.Service.Core.Server coreServer, int port)
       :base(ioNode, coreServer, port, "control")
     {
       StartServer(new ControlInterpreter(this, m_maxRequest), "ICS" + ioNode.RegistryId);
