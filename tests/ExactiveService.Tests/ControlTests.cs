@@ -29,7 +29,6 @@ namespace ExactiveService.Tests
             using (TestInstrument instrument = new TestInstrument())
             {
                 NetworkStream control = instrument.ConnectControl();
-                instrument.Tune.Next("Connect Exactive");
                 byte[] subscribe = TestInstrument.Receive(control, Subs);
                 Dictionary<ulong, uint> nodes = Entries(subscribe).ToDictionary(entry => entry.Value, entry => entry.Key);
                 uint core = nodes[(ulong)WellKnownNode.Version];
@@ -60,6 +59,47 @@ namespace ExactiveService.Tests
             }
         }
 
+        [Fact]
+        public void ClientWatchesNodesAndUsesContextMenus()
+        {
+            using (TestInstrument instrument = new TestInstrument())
+            {
+                RemotingTests.Tune other = new RemotingTests.Tune();
+                Assert.True(TestInstrument.Service.Hello(other.Guid, new[] { RemotingTests.Client.Publish(other) }, Brimerel.Prometheus.CallerInfo.Current));
+                NetworkStream control = instrument.ConnectControl();
+                ControlTreeSubscriber node = new ControlTreeSubscriber(new ControlSubscriber(77), new ControlTreeHandle(0x1234));
+                int id = instrument.Settings.Id;
+
+                Assert.True(TestInstrument.Service.Subscribe(id, new[] { node }));
+                KeyValuePair<uint, ulong> watched = Watched(control, Subs, 0x1234);
+                Assert.NotEqual(77u, watched.Key);
+                byte[] entry = ViewEntry(watched.Key, (WellKnownNode)0x1234, "42");
+                TestInstrument.Send(control, TestInstrument.Packet(View, 3, BitConverter.GetBytes(1), entry.Take(entry.Length - 1).ToArray()));
+                Assert.StartsWith("Malformed IccView packet", instrument.Tune.Next("Malformed"));
+                TestInstrument.Send(control, TestInstrument.Packet(View, 4, BitConverter.GetBytes(1), entry));
+                Assert.Equal("TreeData 0x0000004D 42", instrument.Tune.Next("TreeData"));
+                TestInstrument.Send(control, TestInstrument.Packet(Stru, 5, BitConverter.GetBytes(1), BitConverter.GetBytes(watched.Key),
+                    BitConverter.GetBytes(0x1234ul), BitConverter.GetBytes(0ul), BitConverter.GetBytes(0), TestInstrument.Text("Node")));
+                Assert.Equal("TreeStructure 0x0000004D Node", instrument.Tune.Next("TreeStructure"));
+
+                Assert.True(TestInstrument.Service.RequestContextMenu(id, node));
+                byte[] request = TestInstrument.Receive(control, ConG);
+                Assert.Equal(watched.Key, BitConverter.ToUInt32(request, 20));
+                TestInstrument.Send(control, TestInstrument.Packet(ConS, 6, BitConverter.GetBytes(watched.Key), BitConverter.GetBytes(0x1234ul),
+                    BitConverter.GetBytes(1), TestInstrument.Text("Go"), TestInstrument.Text("Go!"), TestInstrument.Text(""), TestInstrument.Text("")));
+                Assert.Equal("DisplayContextMenu 0x0000004D Go", instrument.Tune.Next("DisplayContextMenu"));
+                ControlTreeContextItem item;
+                Assert.True(ControlTreeContextItem.Create("Go", "Go!", "", "", out item));
+                Assert.True(TestInstrument.Service.ExecuteContextMenu(id, node, item, "now", null));
+                Assert.Equal(new KeyValuePair<string, string>("Go", "now"), Executed(TestInstrument.Receive(control, ConE)));
+
+                Assert.True(TestInstrument.Service.Unsubscribe(id, new[] { node }));
+                Assert.Equal(watched, Watched(control, UnSu, 0x1234));
+                Assert.DoesNotContain(other.Calls, call => call.StartsWith("TreeData") || call.StartsWith("DisplayContextMenu"));
+                TestInstrument.Service.GoodBye(other.Guid);
+            }
+        }
+
         /// <summary>
         /// An IccView entry: owner, node, status, then the value and two empty texts.
         /// </summary>
@@ -78,6 +118,23 @@ namespace ExactiveService.Tests
             for (int i = 0; i < BitConverter.ToInt32(packet, 20); i++)
             {
                 yield return new KeyValuePair<uint, ulong>(BitConverter.ToUInt32(packet, 24 + 12 * i), BitConverter.ToUInt64(packet, 28 + 12 * i));
+            }
+        }
+
+        /// <summary>
+        /// The entry for the node of the next Subs or UnSu packet that has one.
+        /// </summary>
+        internal static KeyValuePair<uint, ulong> Watched(NetworkStream control, uint code, ulong node)
+        {
+            while (true)
+            {
+                foreach (KeyValuePair<uint, ulong> entry in Entries(TestInstrument.Receive(control, code)))
+                {
+                    if (entry.Value == node)
+                    {
+                        return entry;
+                    }
+                }
             }
         }
 

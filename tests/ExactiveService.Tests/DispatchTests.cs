@@ -48,12 +48,11 @@ namespace ExactiveService.Tests
             string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = directory, InstrumentPath = directory, Properties = "" };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
-            Assert.True(first.Gains.TryTake(out IdInstrumentSettings added, 10000), "InstrumentGain on add");
+            IdInstrumentSettings added = first.Gain(directory);
             try
             {
                 Assert.True(Service.Hello(second.Guid, new[] { RemotingTests.Client.Publish(second) }, CallerInfo.Current));
-                Assert.True(second.Gains.TryTake(out IdInstrumentSettings known, 10000), "InstrumentGain on Hello");
-                Assert.Equal(added.ServerId, known.ServerId);
+                Assert.Equal(added.ServerId, second.Gain(directory).ServerId);
                 for (int port = 1; port <= 3; port++)
                 {
                     Assert.True(Eventually(() => Listens(added.BasePort + port)), "port +" + port);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
@@ -118,6 +120,36 @@ namespace ExactiveService.Tests
             public override object InitializeLifetimeService() => null;
 
             /// <summary>
+            /// The InstrumentGain of the instrument with this instrument directory, within 10 s.
+            /// </summary>
+            public IdInstrumentSettings Gain(string instrumentPath)
+            {
+                IdInstrumentSettings settings;
+                while (Gains.TryTake(out settings, 10000))
+                {
+                    if (settings.InstrumentPath == instrumentPath)
+                    {
+                        return settings;
+                    }
+                }
+                throw new TimeoutException("InstrumentGain " + instrumentPath);
+            }
+
+            /// <summary>
+            /// Wait for a call that starts with each of the texts, in any order, within 10 s each.
+            /// </summary>
+            public void WaitFor(params string[] starts)
+            {
+                List<string> missing = new List<string>(starts);
+                string call;
+                while (missing.Count > 0 && Calls.TryTake(out call, 10000))
+                {
+                    missing.RemoveAll(start => call.StartsWith(start));
+                }
+                Assert.Empty(missing);
+            }
+
+            /// <summary>
             /// The next call that starts with the text, within 10 s; earlier other calls are dropped.
             /// </summary>
             public string Next(string start)
@@ -140,9 +172,9 @@ namespace ExactiveService.Tests
             public void InstrumentGain(IdInstrumentSettings settings) => Gains.Add(settings);
             public void Death(int id) => Calls.Add("Death " + id);
             public void Connect(int id, string instrumentName, uint instrumentVersion, IPAddress instrumentAddress, int allConnections, int controlConnections) => Calls.Add("Connect " + instrumentName);
-            public void TreeData(int id, ControlSubscriber subscriber, ControlTreeData[] dataList) => Calls.Add("TreeData " + dataList.Length);
-            public void TreeStructure(int id, ControlSubscriber subscriber, ControlTreeStructure[] structureList) => Calls.Add("TreeStructure " + structureList.Length);
-            public void DisplayContextMenu(int id, ControlTreeSubscriber node, ControlTreeContextItem[] contextList) => Calls.Add("DisplayContextMenu " + contextList.Length);
+            public void TreeData(int id, ControlSubscriber subscriber, ControlTreeData[] dataList) => Calls.Add("TreeData " + subscriber + " " + string.Join(",", dataList.Select(data => data.Value)));
+            public void TreeStructure(int id, ControlSubscriber subscriber, ControlTreeStructure[] structureList) => Calls.Add("TreeStructure " + subscriber + " " + string.Join(",", structureList.Select(structure => structure.NodeName)));
+            public void DisplayContextMenu(int id, ControlTreeSubscriber node, ControlTreeContextItem[] contextList) => Calls.Add("DisplayContextMenu " + node.Subscriber + " " + string.Join(",", contextList.Select(item => item.Name)));
             public void StartAcquisition(int id, string initString, string tuneData, string trailer, string statusLog, string trueRawFileName) => Calls.Add("StartAcquisition " + trueRawFileName);
             public void ScanDone(int id, string sharedMemoryName, IntPtr sharedMemorySize, ScanEventChunk[] chunkList) => Calls.Add("ScanDone " + chunkList.Length);
             public void AnalogTraces(int id, string traceinfo) => Calls.Add("AnalogTraces " + traceinfo);

@@ -32,11 +32,8 @@ namespace ExactiveService.Tests
             Directory = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
-            Assert.True(Tune.Gains.TryTake(out Settings, 10000), "InstrumentGain");
-            for (int port = Request; port <= Data; port++)
-            {
-                Assert.True(DispatchTests.Eventually(() => DispatchTests.Listens(Settings.BasePort + port)), "port +" + port);
-            }
+            Settings = Tune.Gain(Directory);
+            Tune.WaitFor("new Urgent", "new IRS", "new ICS", "new IDS");
         }
 
         public static IService Service
@@ -50,6 +47,14 @@ namespace ExactiveService.Tests
         /// The settings the client received; Id is the client's merged id of the instrument.
         /// </summary>
         public readonly IdInstrumentSettings Settings;
+
+        /// <summary>
+        /// The name the instrument sends: its registry name, cut to the 16 characters of the wire.
+        /// </summary>
+        public string WireName
+        {
+            get { return Settings.Name.Length > 16 ? Settings.Name.Substring(0, 16) : Settings.Name; }
+        }
 
         /// <summary>
         /// The instrument and log directory.
@@ -70,12 +75,13 @@ namespace ExactiveService.Tests
         }
 
         /// <summary>
-        /// Connect to the control port and say IccInit.
+        /// Connect to the control port, say IccInit and wait until the clients know the instrument connected.
         /// </summary>
         public NetworkStream ConnectControl()
         {
             NetworkStream control = Connect(Control);
-            Send(control, Packet(0x74696e49, 1, BitConverter.GetBytes(7u), Name("Exactive")));
+            Send(control, Packet(0x74696e49, 1, BitConverter.GetBytes(7u), Name(WireName)));
+            Tune.Next("Connect " + WireName);
             return control;
         }
 
@@ -88,6 +94,22 @@ namespace ExactiveService.Tests
             {
                 client.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, Settings.BasePort + Urgent));
             }
+        }
+
+        /// <summary>
+        /// The text of the instrument's log files (without MONO_IOMAP they lie beside the log directory).
+        /// </summary>
+        public string LogText()
+        {
+            string[] files = System.IO.Directory.GetFiles(Path.GetDirectoryName(Directory), Path.GetFileName(Directory) + "\\*.log")
+                .Concat(System.IO.Directory.GetFiles(Directory, "*.log")).ToArray();
+            return string.Concat(files.Select(file =>
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }));
         }
 
         public static void Send(NetworkStream stream, byte[] packet)
@@ -146,13 +168,11 @@ namespace ExactiveService.Tests
         }
 
         /// <summary>
-        /// An instrument name, 16 bytes ISO-8859-15 padded with NULs.
+        /// An instrument name, 16 bytes ISO-8859-15, cut or padded with NULs.
         /// </summary>
         public static byte[] Name(string name)
         {
-            byte[] bytes = new byte[16];
-            Encoding.GetEncoding(28605).GetBytes(name).CopyTo(bytes, 0);
-            return bytes;
+            return Encoding.GetEncoding(28605).GetBytes(name).Concat(new byte[16]).Take(16).ToArray();
         }
 
         /// <summary>
