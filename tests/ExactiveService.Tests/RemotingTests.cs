@@ -19,37 +19,33 @@ namespace ExactiveService.Tests
     [Collection("Remoting")]
     public class RemotingTests
     {
+        /// <summary>
+        /// The way in, TuneToService, is the dispatcher's (DispatchTests), which holds the port for the rest of
+        /// the test process; these tests use the way back and the taken port, so that they pass in any order.
+        /// </summary>
         [Fact]
-        public void ClientReachesServiceAndIsCalledBack()
+        public void ServiceCallsClientBackAndNotesFailure()
         {
             FakeService service = new FakeService();
-            using (TuneToService server = TuneToService.GetServer(service))
-            {
-                Assert.Single(server.ChannelNames);
-                Tune tune = new Tune();
-                string url = Client.Publish(tune);
-                IService proxy = (IService)Activator.GetObject(typeof(IService), server.ChannelNames[0]);
+            Tune tune = new Tune();
+            Assert.True(service.Hello(tune.Guid, new[] { "tcp://127.0.0.1:1/nobody", Client.Publish(tune) }, CallerInfo.Current));
+            service.Client.Log(5, 1, "Exactive", "hello client", 7, true, CallerInfo.Current);
+            Assert.Equal("hello client", tune.Calls.Take());
+            Assert.False(service.Client.Error);
 
-                Assert.True(proxy.Hello(tune.Guid, new[] { "tcp://127.0.0.1:1/nobody", url }, CallerInfo.Current));
-                service.Client.Log(5, 1, "Exactive", "hello client", 7, true, CallerInfo.Current);
-                Assert.Equal("hello client", tune.Calls.Take());
-                Assert.False(service.Client.Error);
-
-                RemotingServices.Disconnect(tune);
-                service.Client.Death(5);
-                Assert.True(service.Client.Error);
-                Assert.NotNull(service.Client.Exception);
-                Assert.Equal(new[] { "NopTune", "Death" }, service.Failures.ToArray());
-            }
+            RemotingServices.Disconnect(tune);
+            service.Client.Death(5);
+            Assert.True(service.Client.Error);
+            Assert.NotNull(service.Client.Exception);
+            Assert.Equal(new[] { "NopTune", "Death" }, service.Failures.ToArray());
         }
 
         [Fact]
         public void TakenPortGivesNoChannelNames()
         {
-            using (TuneToService first = TuneToService.GetServer(new FakeService()))
+            Assert.NotNull(DispatchTests.Service);
             using (TuneToService second = TuneToService.GetServer(new FakeService()))
             {
-                Assert.Single(first.ChannelNames);
                 Assert.Empty(second.ChannelNames);
             }
         }

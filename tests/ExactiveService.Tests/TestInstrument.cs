@@ -16,7 +16,9 @@ namespace ExactiveService.Tests
     /// <summary>
     /// An instrument configured with the AddInstrument core command while a client program is connected;
     /// the test plays the instrument with packets on the instrument's ports and the client through its
-    /// callbacks (<see cref="Tune"/>). Disposing deletes the instrument and says GoodBye.
+    /// callbacks (<see cref="Tune"/>). It is registered at 127.0.0.1, the address it connects from, and its
+    /// settings are told apart from those of other instruments by its directory. Disposing deletes the
+    /// instrument and says GoodBye.
     /// </summary>
     internal sealed class TestInstrument : IDisposable
     {
@@ -30,9 +32,12 @@ namespace ExactiveService.Tests
             Tune = new RemotingTests.Tune();
             Assert.True(Service.Hello(Tune.Guid, new[] { RemotingTests.Client.Publish(Tune) }, CallerInfo.Current));
             Directory = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties };
+            InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties, NetworkAddress = IPAddress.Loopback };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
-            Assert.True(Tune.Gains.TryTake(out Settings, 10000), "InstrumentGain");
+            do
+            {
+                Assert.True(Tune.Gains.TryTake(out Settings, 10000), "InstrumentGain");
+            } while (Settings.InstrumentPath != Directory);
             for (int port = Request; port <= Data; port++)
             {
                 Assert.True(DispatchTests.Eventually(() => DispatchTests.Listens(Settings.BasePort + port)), "port +" + port);
