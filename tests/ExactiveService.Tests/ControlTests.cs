@@ -29,6 +29,9 @@ namespace ExactiveService.Tests
             using (TestInstrument instrument = new TestInstrument())
             {
                 NetworkStream control = instrument.ConnectControl();
+                NetworkStream data = instrument.Connect(TestInstrument.Data);
+                TestInstrument.Send(data, TestInstrument.Packet(0x74696e49, 1, BitConverter.GetBytes(0x10000u), TestInstrument.Name(instrument.WireName)));
+                Assert.Equal("Connect " + instrument.WireName + " 2/1", instrument.Tune.Next("Connect " + instrument.WireName + " 2"));
                 byte[] subscribe = TestInstrument.Receive(control, Subs);
                 Dictionary<ulong, uint> nodes = Entries(subscribe).ToDictionary(entry => entry.Value, entry => entry.Key);
                 uint core = nodes[(ulong)WellKnownNode.Version];

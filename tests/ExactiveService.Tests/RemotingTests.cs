@@ -22,36 +22,29 @@ namespace ExactiveService.Tests
     public class RemotingTests
     {
         [Fact]
-        public void ClientReachesServiceAndIsCalledBack()
+        public void ServiceCallsClientBackUntilItHasGone()
         {
-            FakeService service = new FakeService();
-            using (TuneToService server = TuneToService.GetServer(service))
-            {
-                Assert.Single(server.ChannelNames);
-                Tune tune = new Tune();
-                string url = Client.Publish(tune);
-                IService proxy = (IService)Activator.GetObject(typeof(IService), server.ChannelNames[0]);
+            Tune tune = new Tune();
+            System.Collections.Generic.List<string> failures = new System.Collections.Generic.List<string>();
+            ServiceToTune client = ServiceToTune.CreateClient(tune.Guid, new[] { "tcp://127.0.0.1:1/nobody", Client.Publish(tune) },
+                (e, location) => failures.Add(location));
+            client.Log(5, 1, "Exactive", "hello client", 7, true, CallerInfo.Current);
+            Assert.Equal("hello client", tune.Calls.Take());
+            Assert.False(client.Error);
 
-                Assert.True(proxy.Hello(tune.Guid, new[] { "tcp://127.0.0.1:1/nobody", url }, CallerInfo.Current));
-                service.Client.Log(5, 1, "Exactive", "hello client", 7, true, CallerInfo.Current);
-                Assert.Equal("hello client", tune.Calls.Take());
-                Assert.False(service.Client.Error);
-
-                RemotingServices.Disconnect(tune);
-                service.Client.Death(5);
-                Assert.True(service.Client.Error);
-                Assert.NotNull(service.Client.Exception);
-                Assert.Equal(new[] { "NopTune", "Death" }, service.Failures.ToArray());
-            }
+            RemotingServices.Disconnect(tune);
+            client.Death(5);
+            Assert.True(client.Error);
+            Assert.NotNull(client.Exception);
+            Assert.Equal(new[] { "NopTune", "Death" }, failures);
         }
 
         [Fact]
-        public void TakenPortGivesNoChannelNames()
+        public void PublishedServiceIsReachedAndItsTakenPortGivesNoChannelNames()
         {
-            using (TuneToService first = TuneToService.GetServer(new FakeService()))
+            Assert.False(DispatchTests.Service.NopService(Guid.NewGuid()));
             using (TuneToService second = TuneToService.GetServer(new FakeService()))
             {
-                Assert.Single(first.ChannelNames);
                 Assert.Empty(second.ChannelNames);
             }
         }
@@ -85,19 +78,11 @@ namespace ExactiveService.Tests
         }
 
         /// <summary>
-        /// Does on Hello what the dispatcher does: connects to the client's callback object.
+        /// A service that is never reached.
         /// </summary>
         private class FakeService : IService
         {
-            public ServiceToTune Client;
-            public readonly BlockingCollection<string> Failures = new BlockingCollection<string>();
-
-            public bool Hello(Guid guid, string[] clientConnect, CallerInfo callerInfo)
-            {
-                Client = ServiceToTune.CreateClient(guid, clientConnect, (e, location) => Failures.Add(location));
-                return Client != null;
-            }
-
+            public bool Hello(Guid guid, string[] clientConnect, CallerInfo callerInfo) => throw new NotSupportedException();
             public bool NopService(Guid guid) => throw new NotSupportedException();
             public bool GoodBye(Guid guid) => throw new NotSupportedException();
             public bool Subscribe(int id, ControlTreeSubscriber[] watchList) => throw new NotSupportedException();
@@ -171,7 +156,7 @@ namespace ExactiveService.Tests
             public void InstrumentLoss(int id) => Calls.Add("InstrumentLoss " + id);
             public void InstrumentGain(IdInstrumentSettings settings) => Gains.Add(settings);
             public void Death(int id) => Calls.Add("Death " + id);
-            public void Connect(int id, string instrumentName, uint instrumentVersion, IPAddress instrumentAddress, int allConnections, int controlConnections) => Calls.Add("Connect " + instrumentName);
+            public void Connect(int id, string instrumentName, uint instrumentVersion, IPAddress instrumentAddress, int allConnections, int controlConnections) => Calls.Add("Connect " + instrumentName + " " + allConnections + "/" + controlConnections);
             public void TreeData(int id, ControlSubscriber subscriber, ControlTreeData[] dataList) => Calls.Add("TreeData " + subscriber + " " + string.Join(",", dataList.Select(data => data.Value)));
             public void TreeStructure(int id, ControlSubscriber subscriber, ControlTreeStructure[] structureList) => Calls.Add("TreeStructure " + subscriber + " " + string.Join(",", structureList.Select(structure => structure.NodeName)));
             public void DisplayContextMenu(int id, ControlTreeSubscriber node, ControlTreeContextItem[] contextList) => Calls.Add("DisplayContextMenu " + node.Subscriber + " " + string.Join(",", contextList.Select(item => item.Name)));

@@ -33,7 +33,9 @@ namespace ExactiveService.Tests
             InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
             Settings = Tune.Gain(Directory);
-            Tune.WaitFor("new Urgent", "new IRS", "new ICS", "new IDS");
+            string[] listeners = { "new Urgent client", "new IRS{0} server", "new ICS{0} server", "new IDS{0} server" };
+            Tune.WaitFor(listeners.Select((listener, port) => string.Format(listener, Settings.ServerId) +
+                " connection[0.0.0.0:" + (Settings.BasePort + port)).ToArray());
         }
 
         public static IService Service
@@ -80,7 +82,7 @@ namespace ExactiveService.Tests
         public NetworkStream ConnectControl()
         {
             NetworkStream control = Connect(Control);
-            Send(control, Packet(0x74696e49, 1, BitConverter.GetBytes(7u), Name(WireName)));
+            Send(control, Packet(0x74696e49, 1, BitConverter.GetBytes(0x10000u), Name(WireName)));
             Tune.Next("Connect " + WireName);
             return control;
         }

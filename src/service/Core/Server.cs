@@ -1104,6 +1104,7 @@ namespace Brimerel.Prometheus.Service.Core
                         msg = new TextMessage(textMessage.Connection, sb.ToString(), MessageClass.Error);
                     else
                         msg = new TextMessage(this, sb.ToString(), MessageClass.Error);
+                    m_instrumentAddress = address;
                     m_instrumentRegistryAddress = address;
                     m_entry.NetworkAddress = address;
                     m_entry.Save();
