@@ -39,6 +39,21 @@ namespace ExactiveService.Tests
             }
         }
 
+        /// <summary>
+        /// End the service of the test process, which frees the remoting port; the next use starts it again.
+        /// </summary>
+        internal static void Release()
+        {
+            lock (s_lock)
+            {
+                if (s_service != null)
+                {
+                    Dispatch.Get(false, false).Dispose();
+                    s_service = null;
+                }
+            }
+        }
+
         [Fact]
         public void ClientsSeeAddedInstrumentUntilDeletedAndLeaveWithGoodBye()
         {
@@ -48,12 +63,11 @@ namespace ExactiveService.Tests
             string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = directory, InstrumentPath = directory, Properties = "" };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
-            Assert.True(first.Gains.TryTake(out IdInstrumentSettings added, 10000), "InstrumentGain on add");
+            IdInstrumentSettings added = first.Gain(directory);
             try
             {
                 Assert.True(Service.Hello(second.Guid, new[] { RemotingTests.Client.Publish(second) }, CallerInfo.Current));
-                Assert.True(second.Gains.TryTake(out IdInstrumentSettings known, 10000), "InstrumentGain on Hello");
-                Assert.Equal(added.ServerId, known.ServerId);
+                Assert.Equal(added.ServerId, second.Gain(directory).ServerId);
                 for (int port = 1; port <= 3; port++)
                 {
                     Assert.True(Eventually(() => Listens(added.BasePort + port)), "port +" + port);

@@ -19,6 +19,11 @@ namespace ExactiveService.Tests
     [Collection("Remoting")]
     public class RemotingTests
     {
+        public RemotingTests()
+        {
+            DispatchTests.Release();
+        }
+
         [Fact]
         public void ClientReachesServiceAndIsCalledBack()
         {
@@ -131,6 +136,19 @@ namespace ExactiveService.Tests
                     }
                 }
                 throw new TimeoutException(start);
+            }
+
+            /// <summary>
+            /// The next InstrumentGain of the instrument with this path, within 10 s each; gains of others are dropped.
+            /// </summary>
+            public IdInstrumentSettings Gain(string instrumentPath)
+            {
+                IdInstrumentSettings settings;
+                do
+                {
+                    Assert.True(Gains.TryTake(out settings, 10000), "InstrumentGain");
+                } while (settings.InstrumentPath != instrumentPath);
+                return settings;
             }
 
             public bool NopTune(Guid guid) => guid == Guid;

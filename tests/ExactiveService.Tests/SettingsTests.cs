@@ -14,7 +14,10 @@ namespace ExactiveService.Tests
 {
     /// <summary>
     /// An instrument's settings in the registry, its initialization snapshot, static configuration and properties.
+    /// In the Remoting collection: Mono's registry fails when the service adds and deletes instruments in the
+    /// device lists while this test writes and deletes its own entry there.
     /// </summary>
+    [Collection("Remoting")]
     public class SettingsTests : IDisposable
     {
         public SettingsTests()

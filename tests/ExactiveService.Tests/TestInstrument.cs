@@ -14,7 +14,9 @@ using Xunit;
 namespace ExactiveService.Tests
 {
     /// <summary>
-    /// An instrument configured with the AddInstrument core command while a client program is connected;
+    /// An instrument configured with the AddInstrument core command while a client program is connected, at the
+    /// loopback address the test connects from (an instrument whose address is not yet known has its first
+    /// connections dropped as a clash when another of its connections is counted, see Server.InstrumentVerificationEvent);
     /// the test plays the instrument with packets on the instrument's ports and the client through its
     /// callbacks (<see cref="Tune"/>). Disposing deletes the instrument and says GoodBye.
     /// </summary>
@@ -30,12 +32,20 @@ namespace ExactiveService.Tests
             Tune = new RemotingTests.Tune();
             Assert.True(Service.Hello(Tune.Guid, new[] { RemotingTests.Client.Publish(Tune) }, CallerInfo.Current));
             Directory = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties };
+            InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties, NetworkAddress = IPAddress.Loopback };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
-            Assert.True(Tune.Gains.TryTake(out Settings, 10000), "InstrumentGain");
-            for (int port = Request; port <= Data; port++)
+            Settings = Tune.Gain(Directory);
+            try
             {
-                Assert.True(DispatchTests.Eventually(() => DispatchTests.Listens(Settings.BasePort + port)), "port +" + port);
+                for (int port = Request; port <= Data; port++)
+                {
+                    Assert.True(DispatchTests.Eventually(() => DispatchTests.Listens(Settings.BasePort + port)), "port +" + port);
+                }
+            }
+            catch
+            {
+                Dispose();
+                throw;
             }
         }
 
@@ -55,6 +65,15 @@ namespace ExactiveService.Tests
         /// The instrument and log directory.
         /// </summary>
         public readonly string Directory;
+
+        /// <summary>
+        /// A second client program says Hello; the id it knows the instrument by.
+        /// </summary>
+        public int Hello(RemotingTests.Tune tune)
+        {
+            Assert.True(Service.Hello(tune.Guid, new[] { RemotingTests.Client.Publish(tune) }, CallerInfo.Current));
+            return tune.Gain(Directory).Id;
+        }
 
         /// <summary>
         /// Connect to one of the TCP ports of the instrument (Request, Control or Data).

@@ -63,6 +63,8 @@ namespace Brimerel.Prometheus.Service.IO
       public void Stop() // called from somewhere to stop the communication
       {
          m_killEvent.Set();
+         if (Thread.CurrentThread != m_thread)
+            m_thread.Join();
       }
 
       private void QueueChanged()
