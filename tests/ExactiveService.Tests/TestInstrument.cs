@@ -14,7 +14,9 @@ using Xunit;
 namespace ExactiveService.Tests
 {
     /// <summary>
-    /// An instrument configured with the AddInstrument core command while a client program is connected;
+    /// An instrument configured with the AddInstrument core command while a client program is connected, at the
+    /// loopback address the test connects from (an instrument whose address is not yet known has its first
+    /// connections dropped as a clash when another of its connections is counted, see Server.InstrumentVerificationEvent);
     /// the test plays the instrument with packets on the instrument's ports and the client through its
     /// callbacks (<see cref="Tune"/>). Disposing deletes the instrument and says GoodBye.
     /// </summary>
@@ -33,9 +35,17 @@ namespace ExactiveService.Tests
             InstrumentSettings settings = new InstrumentSettings { PublicName = "Test", LogPath = Directory, InstrumentPath = Directory, Properties = properties };
             Assert.True(((BoolReply)Service.Service(new AddInstrument(settings))).Value);
             Settings = Tune.Gain(Directory);
-            string[] listeners = { "new Urgent client", "new IRS{0} server", "new ICS{0} server", "new IDS{0} server" };
-            Tune.WaitFor(listeners.Select((listener, port) => string.Format(listener, Settings.ServerId) +
-                " connection[0.0.0.0:" + (Settings.BasePort + port)).ToArray());
+            try
+            {
+                string[] listeners = { "new Urgent client", "new IRS{0} server", "new ICS{0} server", "new IDS{0} server" };
+                Tune.WaitFor(listeners.Select((listener, port) => string.Format(listener, Settings.ServerId) +
+                    " connection[0.0.0.0:" + (Settings.BasePort + port)).ToArray());
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public static IService Service
@@ -62,6 +72,15 @@ namespace ExactiveService.Tests
         /// The instrument and log directory.
         /// </summary>
         public readonly string Directory;
+
+        /// <summary>
+        /// A second client program says Hello; the id it knows the instrument by.
+        /// </summary>
+        public int Hello(RemotingTests.Tune tune)
+        {
+            Assert.True(Service.Hello(tune.Guid, new[] { RemotingTests.Client.Publish(tune) }, CallerInfo.Current));
+            return tune.Gain(Directory).Id;
+        }
 
         /// <summary>
         /// Connect to one of the TCP ports of the instrument (Request, Control or Data).
