@@ -41,7 +41,10 @@ namespace Brimerel.Prometheus.Service.Bootp
             catch (Exception e)
             {
                 m_error = "cannot listen on UDP port " + ServerPort + ": " + e.Message;
-                m_socket.Close();
+                if (m_socket != null)
+                {
+                    m_socket.Close();
+                }
             }
         }
 
