@@ -3,6 +3,7 @@ using System.Collections;
 using System.Net;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Threading;
 using Brimerel.Prometheus.Data;
 using Brimerel.Prometheus.Manager.Client;
 
@@ -180,10 +181,7 @@ namespace Brimerel.Prometheus.Manager.Remoting
             }
             catch (Exception e)
             {
-                lock (s_lock)
-                {
-                    m_exception = m_exception ?? e;
-                }
+                Interlocked.CompareExchange(ref m_exception, e, null);
                 m_error = true;
                 if (m_errorHandler != null)
                 {
