@@ -4,6 +4,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Serialization.Formatters;
+using System.Threading;
 using Brimerel.Prometheus.Data;
 using Brimerel.Prometheus.Manager.Com;
 
@@ -68,10 +69,25 @@ namespace Brimerel.Prometheus.Manager.Remoting
             }
             if (m_channel != null)
             {
-                m_channel.StopListening(null);
-                if (ChannelServices.GetChannel(m_channel.ChannelName) != null)
+                // Under Mono a stopping channel aborts its pool threads. A call that came in through the
+                // channel and stops it lets another thread stop it, and goes on when it is aborted.
+                Thread stopping = new Thread(() =>
                 {
-                    ChannelServices.UnregisterChannel(m_channel);
+                    m_channel.StopListening(null);
+                    if (ChannelServices.GetChannel(m_channel.ChannelName) != null)
+                    {
+                        ChannelServices.UnregisterChannel(m_channel);
+                    }
+                });
+                stopping.Start();
+                try
+                {
+                    stopping.Join();
+                }
+                catch (ThreadAbortException)
+                {
+                    Thread.ResetAbort();
+                    stopping.Join();
                 }
                 m_channel = null;
             }

@@ -39,6 +39,21 @@ namespace ExactiveService.Tests
             }
         }
 
+        /// <summary>
+        /// Stop the service of the test process, as Ctrl+C does; the next use of <see cref="Service"/> starts it again.
+        /// </summary>
+        internal static void Stop()
+        {
+            lock (s_lock)
+            {
+                if (s_service != null)
+                {
+                    Dispatch.Get(false, false).Dispose();
+                    s_service = null;
+                }
+            }
+        }
+
         [Fact]
         public void ClientsSeeAddedInstrumentUntilDeletedAndLeaveWithGoodBye()
         {

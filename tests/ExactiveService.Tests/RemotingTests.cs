@@ -10,6 +10,7 @@ using System.Runtime.Remoting.Channels.Tcp;
 using Brimerel.Prometheus;
 using Brimerel.Prometheus.Data;
 using Brimerel.Prometheus.Manager.Client;
+using Brimerel.Prometheus.Manager.Com;
 using Brimerel.Prometheus.Manager.Remoting;
 using Xunit;
 
@@ -49,6 +50,35 @@ namespace ExactiveService.Tests
             }
         }
 
+        [Fact]
+        public void CallThatStopsThePublishedServiceReturns()
+        {
+            // Service and client each in a domain of their own, as in their own programs.
+            DispatchTests.Stop();
+            AppDomain service = AppDomain.CreateDomain("Service", null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain client = AppDomain.CreateDomain("Client", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                ((FakeService)service.CreateInstanceAndUnwrap(typeof(FakeService).Assembly.FullName, typeof(FakeService).FullName)).Publish();
+                Caller caller = (Caller)client.CreateInstanceAndUnwrap(typeof(Caller).Assembly.FullName, typeof(Caller).FullName);
+                Assert.True(caller.GoodBye("tcp://127.0.0.1:" + Constants.RemotingPort + "/ExactiveService"));
+                Assert.False(DispatchTests.Listens(Constants.RemotingPort));
+            }
+            finally
+            {
+                AppDomain.Unload(client);
+                AppDomain.Unload(service);
+            }
+        }
+
+        /// <summary>
+        /// A client program that says GoodBye.
+        /// </summary>
+        private class Caller : MarshalByRefObject
+        {
+            public bool GoodBye(string url) => ((IService)Activator.GetObject(typeof(IService), url)).GoodBye(Guid.Empty);
+        }
+
         /// <summary>
         /// The side of a client program: a channel for the callbacks of the service.
         /// </summary>
@@ -78,13 +108,20 @@ namespace ExactiveService.Tests
         }
 
         /// <summary>
-        /// A service that is never reached.
+        /// A service that, once published, stops publishing itself at GoodBye; it is reached by nothing else.
         /// </summary>
-        private class FakeService : IService
+        private class FakeService : MarshalByRefObject, IService
         {
+            private TuneToService m_server;
+
+            public void Publish() => m_server = TuneToService.GetServer(this);
+            public bool GoodBye(Guid guid)
+            {
+                m_server.Dispose();
+                return true;
+            }
             public bool Hello(Guid guid, string[] clientConnect, CallerInfo callerInfo) => throw new NotSupportedException();
             public bool NopService(Guid guid) => throw new NotSupportedException();
-            public bool GoodBye(Guid guid) => throw new NotSupportedException();
             public bool Subscribe(int id, ControlTreeSubscriber[] watchList) => throw new NotSupportedException();
             public bool Unsubscribe(int id, ControlTreeSubscriber[] watchList) => throw new NotSupportedException();
             public bool RequestContextMenu(int id, ControlTreeSubscriber node) => throw new NotSupportedException();
