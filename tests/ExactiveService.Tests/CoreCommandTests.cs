@@ -19,14 +19,16 @@ namespace ExactiveService.Tests
         [Fact]
         public void BootpAnswersConfiguredInstrumentInTheRangeClientsAreTold()
         {
+            // No range to start from: adding the instrument has the BOOTP server take it, so 127.0.0.0/24 is a change.
             string saved = IpV4.RegistryAddressRangeString;
-            using (TestInstrument instrument = new TestInstrument())
-            using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 68)))
+            IpV4.RegistryAddressRangeString = null;
+            try
             {
-                try
+                using (TestInstrument instrument = new TestInstrument())
+                using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 68)))
                 {
                     Assert.IsType<ExceptionReply>(TestInstrument.Service.Service(new ChangeBootpAddressRange("127.0.0.300")));
-                    Assert.Equal(saved, IpV4.RegistryAddressRangeString);
+                    Assert.Null(IpV4.RegistryAddressRangeString);
                     Assert.Equal("", ((StringReply)TestInstrument.Service.Service(new ChangeBootpAddressRange("127.0.0.0/24"))).Value);
                     Assert.Equal("BootpAddressRange 127.0.0.0/24", instrument.Tune.Next("BootpAddressRange 127"));
 
@@ -41,10 +43,10 @@ namespace ExactiveService.Tests
                     Assert.Equal(new byte[] { 127, 0, 0, 9 }, reply.Skip(16).Take(4));
                     Assert.Contains("1 request(s) answered", ((StringReply)TestInstrument.Service.Service(new BootpState())).Value);
                 }
-                finally
-                {
-                    IpV4.RegistryAddressRangeString = saved;
-                }
+            }
+            finally
+            {
+                IpV4.RegistryAddressRangeString = saved;
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using Brimerel.Exactive.Licensing;
@@ -35,6 +36,7 @@ namespace ExactiveService.Tests
         public void RegistrySettingsReadBackEqualAndReservePortBlock()
         {
             const int id = 9401;
+            List<int> configured = InstrumentConfigurationControl.GetServerPortList();
             try
             {
                 RegistryInstrumentSettings written = new RegistryInstrumentSettings(id, true);
@@ -55,9 +57,9 @@ namespace ExactiveService.Tests
                 AssertEqual(written, new RegistryInstrumentSettings(id, true));
 
                 List<int> ports = InstrumentConfigurationControl.GetServerPortList();
-                Assert.Contains(6418, ports);
-                Assert.Contains(6427, ports);
-                Assert.DoesNotContain(6428, ports);
+                configured.ForEach(port => ports.Remove(port));
+                ports.Sort();
+                Assert.Equal(Enumerable.Range(6418, 10), ports);
             }
             finally
             {
@@ -114,7 +116,9 @@ namespace ExactiveService.Tests
             {
                 configuration.ReplaceInstrument(m_settings);
                 configuration.ValuesChanged += (sender, e) => changed.Set();
-                File.WriteAllText(Path.Combine(m_directory, "Lens.cfg"), "Gain=2");
+                // Moved into place whole: the poll may otherwise read the file before its text is in it.
+                File.WriteAllText(Path.Combine(m_directory, "Lens.tmp"), "Gain=2");
+                File.Move(Path.Combine(m_directory, "Lens.tmp"), Path.Combine(m_directory, "Lens.cfg"));
 
                 Assert.True(changed.WaitOne(10000));
                 Assert.Equal("Gain=2", configuration.GetValues(m_settings.ServerId)["Lens.cfg"]);
