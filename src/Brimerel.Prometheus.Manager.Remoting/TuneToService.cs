@@ -36,7 +36,7 @@ namespace Brimerel.Prometheus.Manager.Remoting
                 properties["name"] = "ExactiveService" + Guid.NewGuid().ToString("N");
                 properties["port"] = Constants.RemotingPort;
                 properties["bindTo"] = "127.0.0.1";
-                channel = new TcpServerChannel(properties, new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
+                channel = new TcpServerChannel(properties, new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Low });
                 ChannelServices.RegisterChannel(channel, false);
                 RemotingServices.Marshal(forwarder, ObjectUri, typeof(IService));
                 return new TuneToService(channel, forwarder,

@@ -1,5 +1,7 @@
 using System;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.ServiceProcess;
 using Brimerel.Prometheus.Manager.Com;
 using Microsoft.Win32;
@@ -49,14 +51,19 @@ namespace Brimerel.Prometheus.Security
         }
 
         /// <summary>
-        /// The password of the local user: made at random on first use and kept in the product key,
-        /// encrypted for this machine.
+        /// The password of the local user: made at random on first use and kept, encrypted for this
+        /// machine, in a key of its own that only administrators and the system may read (the product
+        /// key is readable by all users, and every process on the machine can decrypt it).
         /// </summary>
         public static string ExactivePassword
         {
             get
             {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Constants.PrometheusBasePath))
+                RegistrySecurity security = new RegistrySecurity();
+                security.SetAccessRuleProtection(true, false);
+                security.AddAccessRule(new RegistryAccessRule(DefaultFile.Sid(WellKnownSidType.BuiltinAdministratorsSid), RegistryRights.FullControl, AccessControlType.Allow));
+                security.AddAccessRule(new RegistryAccessRule(DefaultFile.Sid(WellKnownSidType.LocalSystemSid), RegistryRights.FullControl, AccessControlType.Allow));
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SecretPath, RegistryKeyPermissionCheck.ReadWriteSubTree, security))
                 {
                     byte[] secret = key.GetValue("ServiceAccountSecret") as byte[];
                     if (secret == null)
@@ -95,5 +102,10 @@ namespace Brimerel.Prometheus.Security
             }
             return ServiceAccount.User;
         }
+
+        /// <summary>
+        /// The key of the password, outside the product key whose rules the security check resets to let users read.
+        /// </summary>
+        private const string SecretPath = @"SOFTWARE\Brimerel\ExactiveServiceAccount";
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 namespace Brimerel.Prometheus.Security
 {
@@ -35,7 +36,7 @@ namespace Brimerel.Prometheus.Security
             {
                 try
                 {
-                    string arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+                    string arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
                     ProcessStartInfo info = new ProcessStartInfo(process.MainModule.FileName, arguments);
                     info.UseShellExecute = true;
                     info.Verb = "runas";

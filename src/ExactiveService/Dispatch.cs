@@ -110,7 +110,10 @@ namespace Brimerel.Prometheus.Service
 					Server server = serviceEntry.Server;
 					if (server != null && !server.Died)
 					{
-						m_idToClient.TryGetValue(Id.Client(id), out client);
+						lock (m_lock)
+						{
+							m_idToClient.TryGetValue(Id.Client(id), out client);
+						}
 
 						return server;
 					}
@@ -295,10 +298,13 @@ namespace Brimerel.Prometheus.Service
 			new TextMessage(NoOrigin.Singleton, stat, MessageClass.Status).Fire();
 
 			// We need to relinquish our lock before finishing master locked sections
-			foreach (ServerEntry entry in m_serverToServiceEntry.Values)
+			lock (m_lock)
 			{
-				while (entry.TryUnlock(client))
+				foreach (ServerEntry entry in m_serverToServiceEntry.Values)
 				{
+					while (entry.TryUnlock(client))
+					{
+					}
 				}
 			}
 
@@ -392,8 +398,11 @@ namespace Brimerel.Prometheus.Service
 
 			// Tell it how to tell the instructions to all instruments
 			List<ServerEntry> all = new List<ServerEntry>(m_serverToServiceEntry.Count);
-			foreach (ServerEntry se in m_serverToServiceEntry.Values)
-				all.Add(se);
+			lock (m_lock)
+			{
+				foreach (ServerEntry se in m_serverToServiceEntry.Values)
+					all.Add(se);
+			}
 
 			m_bootpServer.SetServerEntries(all.ToArray());
 		}

@@ -681,8 +681,9 @@ namespace Brimerel.Prometheus.Service
 		}
 
 		private void process_OutputDataReceived(object sender, DataReceivedEventArgs e) {
-			if (e == null || e.Data == null) return;
-			m_stdout.Append(e.Data + "\n");
+			StringBuilder stdout = m_stdout;	// set to null when the process times out
+			if (e == null || e.Data == null || stdout == null) return;
+			stdout.Append(e.Data + "\n");
 		}
 
 		private void process_ErrorDataReceived(object sender, DataReceivedEventArgs e) {

@@ -405,8 +405,9 @@ namespace Brimerel.Prometheus.Service
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                new TextMessage(NoOrigin.Singleton, "Cannot create instrument " + settingsSource.PublicName + ": " + ex.Message, MessageClass.Error).Fire();
             }
             finally
             {

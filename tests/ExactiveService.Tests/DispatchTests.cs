@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -91,6 +92,41 @@ namespace ExactiveService.Tests
         {
             ExceptionReply reply = Assert.IsType<ExceptionReply>(Service.Service(new GetInstrumentProperties(0x7FFF)));
             Assert.Contains("No instrument", reply.Message);
+        }
+
+        [Fact]
+        public void ConsoleProgramWithRedirectedInputServesIdle()
+        {
+            // The program as the README starts it, with standard input from an empty pipe: it serves clients and
+            // waits without reading keys from a console it does not have.
+            Stop();
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(Dispatch).Assembly.CodeBase).LocalPath + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["HOMEPATH"] = Path.GetTempPath();
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (Process program = Process.Start(start))
+            {
+                try
+                {
+                    program.StandardInput.Close();
+                    Assert.True(Eventually(() => Listens(Constants.RemotingPort)));
+                    // Mono reports no processor time of another process: its clock ticks (1/100 s) from /proc.
+                    Func<long> ticks = () => File.ReadAllText("/proc/" + program.Id + "/stat").Split(')')[1].Split(' ').Skip(12).Take(2).Sum(long.Parse);
+                    long used = ticks();
+                    Thread.Sleep(1000);
+                    Assert.False(program.HasExited);
+                    Assert.InRange(ticks() - used, 0, 50);
+                }
+                finally
+                {
+                    program.Kill();
+                    program.WaitForExit();
+                }
+            }
         }
 
         internal static bool Eventually(Func<bool> condition)

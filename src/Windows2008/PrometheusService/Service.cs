@@ -73,7 +73,7 @@ namespace Brimerel.Prometheus.Service {
         ///
         protected override void Dispose(bool disposing) {
             if (disposing) {
-                Monitor.TryEnter(m_lock);
+                bool locked = Monitor.TryEnter(m_lock);
                 OnStop();
                 Thread.CurrentThread.Join(200); // give it a bit time to really stop Program
                 ReplaceAppDomain(null);
@@ -82,6 +82,8 @@ namespace Brimerel.Prometheus.Service {
                     sleepDetector.StateChanged -= SleepDetector_StateChanged;
                     sleepDetector.Dispose();
                 }
+                if (locked)
+                    Monitor.Exit(m_lock);
             }
             base.Dispose(disposing);
         }
@@ -286,6 +288,7 @@ namespace Brimerel.Prometheus.Service {
                     ReplaceAppDomain(null);  // force creation of a new AppDomain
                 }
             }
+            Controller.Refresh();
             switch(Controller.Status) {
             case ServiceControllerStatus.StartPending:
             case ServiceControllerStatus.Running:

@@ -1004,20 +1004,20 @@ namespace Brimerel.Prometheus.Service.Core
             var regInstName = (m_instrumentName ?? "");
             if (regInstName.Length > 16)
                 regInstName = regInstName.Substring(0, 16);
-            var nameHasChanged = !name.Equals(regDisplayedName, StringComparison.InvariantCulture) &&
+            var nameHasChanged = name != null && !name.Equals(regDisplayedName, StringComparison.InvariantCulture) &&
                                  !name.Equals(regInstName, StringComparison.InvariantCulture);
             var version = textMessage.InstrumentVersion;
-            var address = textMessage.InstrumentEndpoint.Address;
+            var address = textMessage.InstrumentEndpoint?.Address;
             var sb = new StringBuilder(256);
             sb.AppendFormat(@"instrument ""{0}"", version {1}, address ""{2}"" reboots", name == null ? "<unknown>" : name, version == 0 ? "<unknown>"
                 : ((ushort) (version >> 16) + "." + (ushort) version), address == null ? "<unknown>" : address.ToString());
-            if (!address.Equals(m_instrumentAddress) && m_instrumentAddress != null)
+            if (address != null && !address.Equals(m_instrumentAddress) && m_instrumentAddress != null)
                 sb.AppendFormat(" from another address than registered ({0})", address.ToString());
             else if (nameHasChanged)
                 sb.Append(" with another name than registered");
             var msg = new TextMessage(this, sb.ToString(), MessageClass.IncorrectOperation);
             msg.Endpoint = textMessage.InstrumentEndpoint;
-            if (!nameHasChanged || address.Equals(m_instrumentAddress))
+            if (!nameHasChanged || (address != null && address.Equals(m_instrumentAddress)))
                 TerminateClientConnections();
             TextMessageEvent(msg);
         }

@@ -271,7 +271,7 @@ namespace Brimerel.Prometheus.Service {
       }
       Debug.Listeners.Add(new DebugCatcher());
 
-      if (!Service.Started) {
+      if (!Service.Started && !Console.IsInputRedirected) {
         System.Threading.ThreadPool.QueueUserWorkItem(TerminationThread);
       }
 
