@@ -156,6 +156,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
             if (!connection.Initialized)
             {
                 IoNode.Enqueue(new DestroyConnection(connection, "Client doesn't follow connection protocol."));
+                return;
             }
 
             ReplyStatus status = ReplyStatus.Success;
@@ -165,6 +166,11 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
             bool xcalibur = false;
             try
             {
+                if (m_rawFile != null)
+                {
+                    m_rawFile.Dispose();
+                    m_rawFile = null;
+                }
                 m_rawFileHeaderParser.Scan(command.InitString);
 
                 if ((m_rawFileHeaderParser.InstrumentName ?? "") == "")
@@ -209,6 +215,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                     }
                     else
                     {
+                        status = ReplyStatus.UnknownFailure;
                         messageClass = Urgent.MessageClass.Error | Urgent.MessageClass.I;
                     }
                     m_rawFile.GetAnalogMS().Initialize(m_rawFileHeaderParser);
@@ -271,6 +278,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
             if (!connection.Initialized)
             {
                 IoNode.Enqueue(new DestroyConnection(connection, "Client doesn't follow connection protocol."));
+                return;
             }
 
             ReplyStatus status = ReplyStatus.Success;

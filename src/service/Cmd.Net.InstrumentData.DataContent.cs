@@ -79,7 +79,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
         /// <summary>overridden</summary>
         public override void Revealed()
         {
-			MemoryMappedFile mem = SharedMemory;
+			MemoryMappedFile mem = Interlocked.Exchange(ref m_sharedMemory, null);
 			if (mem != null)
 			{
 				mem.DecrementUsers();

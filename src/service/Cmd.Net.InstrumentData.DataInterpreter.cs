@@ -107,9 +107,9 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                                 break;
                             }
                             int usize = (int)size;
-                            if (iOfs + 12 + usize > overallSize + packet.Used)
+                            if (iOfs + 12 + size > overallSize + packet.Used)
                             {
-                                err = String.Format("Malformed IdcStart packet, length={0}, maximum={1} in element {2}", usize, overallSize + packet.Used - 12 - iOfs, i);
+                                err = String.Format("Malformed IdcStart packet, length={0}, maximum={1} in element {2}", size, overallSize + packet.Used - 12 - iOfs, i);
                                 break;
                             }
                             switch ((InstrumentDataStart)BitConverter.ToInt32(data, iOfs))
@@ -172,7 +172,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 							break;
 						}
 						int len = BitConverter.ToInt32(packet.Data, iOffset + 20);
-						if (len < 0 || 20 + 4 + len > overallSize)
+						if (len < 0 || 20 + 4 + (long)len > overallSize)
 						{
 							err = String.Format("Malformed IdcAnalogTraces packet content, length={0}", overallSize);
 							break;

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using Brimerel.Prometheus.Data;
+using Brimerel.Prometheus.Data.SharedMemory;
 using Brimerel.Prometheus.Manager.Remoting;
+using Brimerel.Prometheus.Service.Cmd.Net.InstrumentData;
 using Brimerel.Prometheus.Service.Core.InstrumentData;
 using Xunit;
 
@@ -53,6 +55,44 @@ namespace ExactiveService.Tests
                     TestInstrument.Service.Service(new GetStartAcquisitionInfo(instrument.Settings.Id)));
                 Assert.Equal(new[] { "RawFileName=run\nSampleName=S1", "tune", rawFile }, new[] { start.InitString, start.TuneData, start.TrueFileName });
             }
+        }
+
+        [Fact]
+        public void StartWithElementOver2GbIsRefusedAndTheConnectionServesOn()
+        {
+            using (TestInstrument instrument = new TestInstrument())
+            {
+                NetworkStream data = instrument.Connect(TestInstrument.Data);
+                TestInstrument.Send(data, TestInstrument.Packet(RequestTests.Init, 1, BitConverter.GetBytes(7u), TestInstrument.Name("Exactive")));
+                TestInstrument.Send(data, TestInstrument.Packet(Star, 2, BitConverter.GetBytes(1), BitConverter.GetBytes(Name),
+                    BitConverter.GetBytes((1L << 31) + 4), new byte[4]));
+                Answer(data, TestInstrument.Packet(End, 3), 3);
+            }
+        }
+
+        [Fact]
+        public void SecondStartWithoutEndClosesTheFirstRawFile()
+        {
+            using (TestInstrument instrument = new TestInstrument())
+            {
+                NetworkStream data = instrument.Connect(TestInstrument.Data);
+                TestInstrument.Send(data, TestInstrument.Packet(RequestTests.Init, 1, BitConverter.GetBytes(7u), TestInstrument.Name("Exactive")));
+                Answer(data, TestInstrument.Packet(Star, 2, BitConverter.GetBytes(1), Element(Name, Encoding.UTF8.GetBytes("RawFileName=first"))), 2);
+                Answer(data, TestInstrument.Packet(Star, 3, BitConverter.GetBytes(1), Element(Name, Encoding.UTF8.GetBytes("RawFileName=second"))), 3);
+                new FileStream(Path.Combine(instrument.Directory, "first.raw"), FileMode.Open, FileAccess.Write).Dispose();
+            }
+        }
+
+        [Fact]
+        public void RevealedScanIsNotReleasedAgainWhenDisposed()
+        {
+            MemoryMappedFile shm = new MemoryMappedFile(64);
+            DataContent content = new DataContent(null, 1, shm, new ScanEventChunk[0]);
+            shm.IncrementUsers();
+            content.Revealed();
+            content.Dispose();
+            System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(shm.Name).Dispose();
+            shm.DecrementUsers();
         }
 
         /// <summary>

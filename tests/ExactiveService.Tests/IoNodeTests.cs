@@ -28,8 +28,8 @@ namespace ExactiveService.Tests
             m_ioNode.Stop();
         }
 
-        [Fact]
-        public void TcpListenerAcceptsClientAndGluesItsPackets()
+        [Theory, InlineData(8), InlineData(0)]
+        public void TcpListenerAcceptsClientAndGluesItsPackets(int payload)
         {
             Connection listener = Create(false);
             Assert.True(listener.IsServer);
@@ -39,13 +39,46 @@ namespace ExactiveService.Tests
                 Connection accepted = Next<EstablishedConnection>().Connection;
                 Assert.False(accepted.IsServer);
 
-                byte[] packet = Packet(0x74696e49, 8);
+                byte[] packet = Packet(0x74696e49, payload);
                 client.GetStream().Write(packet, 0, 7);
                 Thread.Sleep(100);
                 client.GetStream().Write(packet, 7, packet.Length - 7);
                 Assert.True(m_interpreter.Received.TryTake(out byte[] glued, Timeout));
                 Assert.Equal(packet, glued);
             }
+        }
+
+        [Fact]
+        public void MoreSocketOperationsThanWaitAnyTakesAreServed()
+        {
+            Connection listener = Create(false);
+            List<TcpClient> clients = new List<TcpClient>();
+            try
+            {
+                for (int i = 0; i < 70; i++)
+                {
+                    clients.Add(new TcpClient());
+                    clients[i].Connect(IPAddress.Loopback, listener.MyEndpoint.Port);
+                    Next<EstablishedConnection>();
+                }
+                byte[] packet = Packet(0x74696e49, 8);
+                clients[0].GetStream().Write(packet, 0, packet.Length);
+                clients[69].GetStream().Write(packet, 0, packet.Length);
+                Assert.True(m_interpreter.Received.TryTake(out byte[] first, Timeout));
+                Assert.True(m_interpreter.Received.TryTake(out byte[] last, Timeout));
+            }
+            finally
+            {
+                clients.ForEach(client => client.Close());
+            }
+        }
+
+        [Fact]
+        public void UnknownHostFailsItsRequestAndTheNextIsServed()
+        {
+            m_ioNode.Enqueue(new CreateConnection(m_ioNode, "no-such-host.invalid", 0, "", 0, false, m_interpreter, m_replies, "test"));
+            Assert.Contains("no-such-host.invalid", Next<EstablishedConnection>().ErrorDescription);
+            Assert.True(Create(false).IsServer);
         }
 
         [Fact]

@@ -59,6 +59,18 @@ namespace ExactiveService.Tests
             }
         }
 
+        [Fact]
+        public void WriteWhosePathLengthOverflowsIsRefusedAndTheConnectionServesOn()
+        {
+            using (TestInstrument instrument = new TestInstrument())
+            {
+                NetworkStream request = Connect(instrument);
+                TestInstrument.Send(request, TestInstrument.Packet(Writ, 2, BitConverter.GetBytes(0u), BitConverter.GetBytes(0u),
+                    BitConverter.GetBytes(int.MaxValue - 10), new byte[12]));
+                Assert.Equal((uint)ReplyStatus.ItemUnknown, Status(Exchange(request, TestInstrument.Packet(Info, 3, TestInstrument.Text("NoSuchTag")), Repl, 3)));
+            }
+        }
+
         /// <summary>
         /// Connect to the request port and say IrcInit.
         /// </summary>

@@ -31,6 +31,7 @@ namespace Brimerel.Prometheus.Service.IO
       #region Methods
       protected override void Dispose(bool disposeEvenManagedStuff, string errorDescription, MessageClass messageClass)
       {
+         m_disposed = 1;
          // all managed stuff
          if (disposeEvenManagedStuff)
          {
@@ -83,7 +84,15 @@ namespace Brimerel.Prometheus.Service.IO
             m_pendingResult = null;
             return null;
          }
-         IPAddress[] addresses = Dns.EndGetHostAddresses(m_pendingResult);
+         IPAddress[] addresses;
+         try
+         {
+            addresses = Dns.EndGetHostAddresses(m_pendingResult);
+         }
+         catch
+         {
+            addresses = new IPAddress[0];
+         }
          m_pendingResult = null;
          IPAddress address = null;
          foreach (IPAddress actAddress in addresses)

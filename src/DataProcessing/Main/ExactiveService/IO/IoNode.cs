@@ -84,15 +84,23 @@ namespace Brimerel.Prometheus.Service.IO
          // do the wait loop
          WaitHandle[] waitArray;
          bool stop = false;
+         int turn = 0;
          while (!stop)
          {
-            // complete the list of handles to wait for
-            waitArray = new WaitHandle[2 + m_dictEventSocket.Count];
+            // complete the list of handles to wait for; WaitAny takes 64 handles at most, so beyond
+            // that the pending operations take turns, 62 at a time, each turn waiting 10 ms at most
+            WaitHandle[] pending = new WaitHandle[m_dictEventSocket.Count];
+            m_dictEventSocket.Keys.CopyTo(pending, 0);
+            waitArray = new WaitHandle[2 + Math.Min(pending.Length, 62)];
             waitArray[0] = m_killEvent;
             waitArray[1] = m_queueEvent;
-            m_dictEventSocket.Keys.CopyTo(waitArray, 2);
+            for (int i = 2; i < waitArray.Length; i++)
+            {
+               waitArray[i] = pending[(turn + i - 2) % pending.Length];
+            }
+            turn = (pending.Length > 62) ? (turn + 62) % pending.Length : 0;
             // and let us wait
-            int index = WaitHandle.WaitAny(waitArray);
+            int index = WaitHandle.WaitAny(waitArray, (pending.Length > 62) ? 10 : Timeout.Infinite);
             switch (index)
             {
                case 0:

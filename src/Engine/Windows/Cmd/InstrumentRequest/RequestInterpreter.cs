@@ -164,11 +164,11 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
             int pathLen = BitConverter.ToInt32(packetData, packetOffset +
                   sizeof(UInt32) + 2 * sizeof(UInt64) + 2 * sizeof(UInt32));
             if (packetLen < (sizeof(UInt32) + 2 * sizeof(UInt64) + sizeof(UInt32) + 2 * sizeof(UInt32))
-                  + pathLen + sizeof(UInt64) || pathLen < 0)
+                  + (long)pathLen + sizeof(UInt64) || pathLen < 0)
             {
               errorMessage = String.Format("Malformed IrcWrite packet, length={0}, minimum={1}",
                     packetLen, (sizeof(UInt32) + 2 * sizeof(UInt64) + sizeof(UInt32) +
-                    2 * sizeof(UInt32)) + pathLen + sizeof(UInt64));
+                    2 * sizeof(UInt32)) + (long)pathLen + sizeof(UInt64));
             }
             else
             {

@@ -156,6 +156,13 @@ namespace Brimerel.Prometheus.Service.IO
 								return;
 							}
 
+							// a packet of the header's size is complete already
+							if (!isShm && Size == m_minSize) {
+								if (m_commandCallback != null)
+									m_commandCallback(target);
+								continue;
+							}
+
 							byte[] buf;
 							ReadNetworkData next;
 							if (isShm) {

@@ -229,7 +229,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net
       Connection connection = e.Command.Connection;
 
       // check whether this request is canceled already
-      if (m_create.Canceled)
+      if (cmd == m_create && null != m_create && m_create.Canceled)
       {
         this.IoNode.Enqueue(new DestroyConnection(connection));
         return;
