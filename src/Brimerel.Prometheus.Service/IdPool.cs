@@ -7,72 +7,68 @@ namespace Brimerel.Prometheus.Service
     {
         private ushort m_runner;
         private object m_lock;
-        private Dictionary<ushort, ushort> m_pool = new Dictionary<ushort, ushort>(0x65);
+        private Dictionary<ushort, ushort> m_pool = new Dictionary<ushort, ushort>(101);
 
         public IdPool()
         {
-            this.m_pool = new Dictionary<ushort, ushort>(0x65);
+            this.m_pool = new Dictionary<ushort, ushort>(101);
             this.m_runner = 0;
             this.m_lock = new object();
         }
 
         public ushort CreateId()
         {
-            ushort num = 0;
             lock (this.m_lock)
             {
                 this.m_runner = (ushort) (this.m_runner + 1);
                 while (this.m_pool.ContainsKey(this.m_runner))
                 {
-                    this.m_runner = (ushort) (this.m_runner + 0x11);
+                    this.m_runner = (ushort) (this.m_runner + 17);
                 }
                 this.m_pool[this.m_runner] = this.m_runner;
-                num = this.m_runner;
+                return this.m_runner;
             }
-            return num;
         }
 
         public bool DeleteId(ushort id)
         {
-            bool flag;
             lock (this.m_lock)
             {
-                flag = this.m_pool.Remove(id);
+                return this.m_pool.Remove(id);
             }
-            return flag;
         }
 
         public void DeleteAllIds(IdIteratorDelegate callback)
         {
-            Dictionary<ushort, ushort> dictionary = new Dictionary<ushort, ushort>(0x65);
-            Dictionary<ushort, ushort> dictionary2 = null;
+            Dictionary<ushort, ushort> newPool = new Dictionary<ushort, ushort>(101);
+            Dictionary<ushort, ushort> oldPool = null;
             lock (this.m_lock)
             {
-                dictionary2 = this.m_pool;
-                this.m_pool = dictionary;
+                oldPool = this.m_pool;
+                this.m_pool = newPool;
             }
             if (callback != null)
             {
-                foreach (ushort num in dictionary2.Keys)
+                foreach (ushort id in oldPool.Keys)
                 {
-                    callback(num);
+                    callback(id);
                 }
             }
         }
 
         public void IterateAllIds(IdIteratorDelegate callback)
         {
-            ushort[] array = null;
+            ushort[] ids = null;
             lock (this.m_lock)
             {
-                array = new ushort[this.m_pool.Count];
-                this.m_pool.Keys.CopyTo(array, 0);
+                ids = new ushort[this.m_pool.Count];
+                this.m_pool.Keys.CopyTo(ids, 0);
             }
             if (callback != null)
             {
-                foreach (ushort num in array)
+                foreach (ushort id in ids)
                 {
-                    callback(num);
+                    callback(id);
                 }
             }
         }
