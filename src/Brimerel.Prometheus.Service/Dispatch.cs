@@ -690,26 +690,26 @@ namespace Brimerel.Prometheus.Service
 			// 6) the data items (index, memberinfo, memberdata)
 			dataList.Sort(SortCompare);
 
-			ControlTreeData[] array = dataList.ToArray();
-			ControlSubscriber currentSubscriber = array[0].Subscriber.Subscriber;
+			ControlTreeData[] sortedData = dataList.ToArray();
+			ControlSubscriber currentSubscriber = sortedData[0].Subscriber.Subscriber;
 			int index = 0;
 
-			for (int i = 1; i <= array.Length; ++i)
+			for (int i = 1; i <= sortedData.Length; ++i)
 			{
-				ControlSubscriber nextSubscriber = (i >= array.Length) ? null : array[i].Subscriber.Subscriber;
+				ControlSubscriber nextSubscriber = (i >= sortedData.Length) ? null : sortedData[i].Subscriber.Subscriber;
 
 				if (currentSubscriber.CompareTo(nextSubscriber) != 0)
 				{
 					int count = i - index;
 					ControlTreeData[] data;
-					if (count == array.Length)
+					if (count == sortedData.Length)
 					{
-						data = array;
+						data = sortedData;
 					}
 					else
 					{
 						data = new ControlTreeData[count];
-						Array.Copy(array, index, data, 0, count);
+						Array.Copy(sortedData, index, data, 0, count);
 					}
 
 					foreach (ClientEntry client in clients)
@@ -745,18 +745,18 @@ namespace Brimerel.Prometheus.Service
 
 			Dictionary<ControlSubscriber, List<ControlTreeStructure>> listsByCluster = new Dictionary<ControlSubscriber, List<ControlTreeStructure>>();
 			ControlSubscriber lastCluster = null;
-			List<ControlTreeStructure> array = null;
+			List<ControlTreeStructure> clusterStructures = null;
 
 			foreach (ControlTreeStructure cts in structureList)
 			{
 				ControlSubscriber cluster = cts.Subscriber.Subscriber;
 
-				if (cluster != lastCluster && !listsByCluster.TryGetValue(cluster, out array))
+				if (cluster != lastCluster && !listsByCluster.TryGetValue(cluster, out clusterStructures))
 				{
-					array = new List<ControlTreeStructure>();
-					listsByCluster[cluster] = array;
+					clusterStructures = new List<ControlTreeStructure>();
+					listsByCluster[cluster] = clusterStructures;
 				}
-				array.Add(cts);
+				clusterStructures.Add(cts);
 			}
 
 			foreach (List<ControlTreeStructure> structures in listsByCluster.Values)
