@@ -1091,7 +1091,7 @@ namespace Brimerel.Prometheus.Service
 					break;
 				}
 
-				if (baseport >= 0xffff - size)
+				if (baseport >= IPEndPoint.MaxPort - size)
 				{
 					baseport = 4998; // wraps around
 				}
