@@ -1267,13 +1267,13 @@ namespace Brimerel.Prometheus.Service.Core
                 message.Synchronized = true;
                 TextMessageEvent(message);
 
-                var ws = new object[]
+                var implementations = new object[]
                 {
                     this,
                     new Constants(),
                     IoWrapper.WrapperBase.Singleton.CreateScanEventBuilder().GetObject()
                 };
-                message = new TextMessage(this, "using " + Classes.Names(ws), MessageClass.Detailed);
+                message = new TextMessage(this, "using " + Classes.Names(implementations), MessageClass.Detailed);
                 message.Synchronized = true;
                 TextMessageEvent(message);
                 message = null;
@@ -1283,8 +1283,8 @@ namespace Brimerel.Prometheus.Service.Core
                 m_iccServer = new ControlServer(m_ioNode, this, Constants.ControlPort(m_settings.BasePort));
                 m_idcServer = new DataServer(m_ioNode, this, Constants.DataPort(m_settings.BasePort));
                 var handles = new WaitHandle[2];
-                var refreshToken = false;
-                while (!refreshToken)
+                var stop = false;
+                while (!stop)
                 {
                     handles[0] = m_killEvent;
                     handles[1] = m_queueEvent;
@@ -1296,7 +1296,7 @@ namespace Brimerel.Prometheus.Service.Core
                             if (index == 0)
                             {
                                 m_ioNode.Stop();
-                                refreshToken = true;
+                                stop = true;
                             }
                             foreach (var cmd in Queue.DequeueAll())
                             {
