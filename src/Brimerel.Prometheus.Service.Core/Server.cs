@@ -238,7 +238,7 @@ namespace Brimerel.Prometheus.Service.Core
         private ServerEntry m_entry;
         private OfflineInstrumentProperties m_properties = new OfflineInstrumentProperties();
         private string m_instrumentName = "";
-        private string m_getInstrumentInitializationString = "";
+        private string m_instrumentInitializationString = "";
         private object m_lock = new object();
         private Dictionary<string, FileStream> m_temporaryFiles = new Dictionary<string, FileStream>();
         private CoreApplication m_app;
@@ -424,7 +424,7 @@ namespace Brimerel.Prometheus.Service.Core
 
                 m_lastKnownDataStart = null;
                 m_instrumentStaticConfiguration = null;
-                m_getInstrumentInitializationString = null;
+                m_instrumentInitializationString = null;
             }
             if (m_ioNode != null)
             {
@@ -541,12 +541,12 @@ namespace Brimerel.Prometheus.Service.Core
 
         internal void UpdateInstrumentInitialization(bool propagateToRegistry)
         {
-            var sn = new InstrumentInitialization(m_instrumentStaticConfiguration, m_licenses,
+            var serialized = new InstrumentInitialization(m_instrumentStaticConfiguration, m_licenses,
                 m_entry).Serialize("Exactive Series");
-            var change = sn != m_getInstrumentInitializationString;
-            m_getInstrumentInitializationString = sn;
-            m_settings.LastKnownInstrumentInitialization = m_getInstrumentInitializationString;
-            m_entry.LastKnownInstrumentInitialization = m_getInstrumentInitializationString;
+            var change = serialized != m_instrumentInitializationString;
+            m_instrumentInitializationString = serialized;
+            m_settings.LastKnownInstrumentInitialization = m_instrumentInitializationString;
+            m_entry.LastKnownInstrumentInitialization = m_instrumentInitializationString;
             if (change)
             {
                 if (propagateToRegistry && !m_inUpdate)
@@ -561,8 +561,8 @@ namespace Brimerel.Prometheus.Service.Core
                         m_inUpdate = false;
                     }
                 }
-                var outString = new TextMessage(this, "Updated InstrumentInitialization", MessageClass.FinestDetailed);
-                Queue.Enqueue(outString);
+                var message = new TextMessage(this, "Updated InstrumentInitialization", MessageClass.FinestDetailed);
+                Queue.Enqueue(message);
             }
         }
 
@@ -855,7 +855,7 @@ namespace Brimerel.Prometheus.Service.Core
 
         internal ServicedCommand ProcessGetInstrumentInitialization()
         {
-            return new StringReply(m_getInstrumentInitializationString);
+            return new StringReply(m_instrumentInitializationString);
         }
 
         internal void HandleTextMessage(TextMessage textMessage)
