@@ -94,7 +94,7 @@ namespace Brimerel.Prometheus.Service.Core
             private IPAddress m_networkAddress;
             private int m_maxAuditRecordLength;
             private string m_PublicName;
-            private string m_propertyFilter;
+            private string m_properties;
             private string m_lastKnownInitialization;
 
             public int Id
@@ -148,8 +148,8 @@ namespace Brimerel.Prometheus.Service.Core
 
             public string Properties
             {
-                get { return m_propertyFilter; }
-                set { m_propertyFilter = value; }
+                get { return m_properties; }
+                set { m_properties = value; }
             }
 
             public string LastKnownInstrumentInitialization
