@@ -994,10 +994,10 @@ namespace Brimerel.Prometheus.Service.Core
         // Handle urgent connection to kill all other connections if the instrument reboots.
         private void UrgentRebootEvent(object sender, UrgentRebootEventArgs e)
         {
-            var textMessage = e.Command;
-            if (textMessage.Origin.RegistryId != RegistryId)
+            var reboot = e.Command;
+            if (reboot.Origin.RegistryId != RegistryId)
                 return;
-            var name = textMessage.InstrumentName;
+            var name = reboot.InstrumentName;
             var regDisplayedName = (m_registryName ?? "");
             if (regDisplayedName.Length > 16)
                 regDisplayedName = regDisplayedName.Substring(0, 16);
@@ -1006,8 +1006,8 @@ namespace Brimerel.Prometheus.Service.Core
                 regInstName = regInstName.Substring(0, 16);
             var nameHasChanged = name != null && !name.Equals(regDisplayedName, StringComparison.InvariantCulture) &&
                                  !name.Equals(regInstName, StringComparison.InvariantCulture);
-            var version = textMessage.InstrumentVersion;
-            var address = textMessage.InstrumentEndpoint?.Address;
+            var version = reboot.InstrumentVersion;
+            var address = reboot.InstrumentEndpoint?.Address;
             var sb = new StringBuilder(256);
             sb.AppendFormat(@"instrument ""{0}"", version {1}, address ""{2}"" reboots", name == null ? "<unknown>" : name, version == 0 ? "<unknown>"
                 : ((ushort) (version >> 16) + "." + (ushort) version), address == null ? "<unknown>" : address.ToString());
@@ -1016,7 +1016,7 @@ namespace Brimerel.Prometheus.Service.Core
             else if (nameHasChanged)
                 sb.Append(" with another name than registered");
             var msg = new TextMessage(this, sb.ToString(), MessageClass.IncorrectOperation);
-            msg.Endpoint = textMessage.InstrumentEndpoint;
+            msg.Endpoint = reboot.InstrumentEndpoint;
             if (!nameHasChanged || (address != null && address.Equals(m_instrumentAddress)))
                 TerminateClientConnections();
             TextMessageEvent(msg);
@@ -1024,13 +1024,13 @@ namespace Brimerel.Prometheus.Service.Core
 
         private void InstrumentVerificationEvent(object sender, CoreInstrumentVerificationEventArgs e)
         {
-            var textMessage = e.Command;
-            if (textMessage.Server != this)
+            var verification = e.Command;
+            if (verification.Server != this)
                 return;
             bool clash = false;
             bool changedName = false;
             bool changedAddress = false;
-            var name = textMessage.InstrumentName;
+            var name = verification.InstrumentName;
             if (name != null)
             {
                 if (m_instrument != null)
@@ -1047,7 +1047,7 @@ namespace Brimerel.Prometheus.Service.Core
                     !name.Equals(regInstName, StringComparison.InvariantCulture))
                     changedName = true;
             }
-            var version = textMessage.InstrumentVersion;
+            var version = verification.InstrumentVersion;
             if (version != 0)
             {
                 if (m_instrumentVersion != 0)
@@ -1055,7 +1055,7 @@ namespace Brimerel.Prometheus.Service.Core
                 else
                     m_instrumentVersion = version;
             }
-            var address = textMessage.InstrumentAddress;
+            var address = verification.InstrumentAddress;
             if (address != null)
             {
                 if (m_instrumentAddress != null)
@@ -1100,8 +1100,8 @@ namespace Brimerel.Prometheus.Service.Core
                         address == null ? "<unknown>" : address.ToString(),
                         m_instrumentRegistryAddress == null ? "<unknown>" : m_instrumentRegistryAddress.ToString());
                     TextMessage msg;
-                    if (textMessage.Connection != null)
-                        msg = new TextMessage(textMessage.Connection, sb.ToString(), MessageClass.Error);
+                    if (verification.Connection != null)
+                        msg = new TextMessage(verification.Connection, sb.ToString(), MessageClass.Error);
                     else
                         msg = new TextMessage(this, sb.ToString(), MessageClass.Error);
                     m_instrumentAddress = address;
@@ -1116,32 +1116,32 @@ namespace Brimerel.Prometheus.Service.Core
                     var sb = new StringBuilder();
                     sb.AppendFormat("New connection is using a different instrument name ({0}) as registered", name);
                     TextMessage msg;
-                    if (textMessage.Connection != null)
-                        msg = new TextMessage(textMessage.Connection, sb.ToString(), MessageClass.Error);
+                    if (verification.Connection != null)
+                        msg = new TextMessage(verification.Connection, sb.ToString(), MessageClass.Error);
                     else
                         msg = new TextMessage(this, sb.ToString(), MessageClass.Error);
                     msg.Synchronized = true;
                     TextMessageEvent(msg);
                 }
             }
-            if (textMessage.SourceServer == m_iccServer)
+            if (verification.SourceServer == m_iccServer)
             {
                 TextMessage msg;
-                if (textMessage.Connection != null)
-                    msg = new TextMessage(textMessage.Connection, "new control connection", MessageClass.Detailed);
+                if (verification.Connection != null)
+                    msg = new TextMessage(verification.Connection, "new control connection", MessageClass.Detailed);
                 else
                     msg = new TextMessage(this, "new control connection", MessageClass.Detailed);
                 TextMessageEvent(msg);
-                m_controlConnection = textMessage.Connection;
-                m_iccCount = textMessage.CountConnections;
+                m_controlConnection = verification.Connection;
+                m_iccCount = verification.CountConnections;
             }
-            else if (textMessage.SourceServer == m_ircServer)
+            else if (verification.SourceServer == m_ircServer)
             {
-                m_ircCount = textMessage.CountConnections;
+                m_ircCount = verification.CountConnections;
             }
-            else if (textMessage.SourceServer == m_idcServer)
+            else if (verification.SourceServer == m_idcServer)
             {
-                m_idcCount = textMessage.CountConnections;
+                m_idcCount = verification.CountConnections;
             }
             if (m_settings.ConnectCallback != null)
             {
