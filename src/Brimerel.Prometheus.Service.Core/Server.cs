@@ -758,7 +758,7 @@ namespace Brimerel.Prometheus.Service.Core
 
         internal ServicedCommand ProcessDirectAccessLockRequest(DirectAccessLockRequest lockRequest, ClientEntry client)
         {
-            var registryId = client.ClientId;
+            var clientId = client.ClientId;
             var success = false;
             int lockCounter;
             TextMessage msg = null;
@@ -781,9 +781,9 @@ namespace Brimerel.Prometheus.Service.Core
                                 " not granted.", MessageClass.Detailed);
                             break;
                         }
-                        if (!m_directAccessLocks.TryGetValue(registryId, out lockCounter))
+                        if (!m_directAccessLocks.TryGetValue(clientId, out lockCounter))
                             lockCounter = 0;
-                        m_directAccessLocks[registryId] = ++lockCounter;
+                        m_directAccessLocks[clientId] = ++lockCounter;
                         success = true;
                         msg = new TextMessage(this,
                             "DirectAccess.CoperativeLock for " + client.Signature +
@@ -793,7 +793,7 @@ namespace Brimerel.Prometheus.Service.Core
                     case DirectAccessLockRequest.OperationType.LockExclusively:
                         if (m_directAccessLocks.Count == 0)
                         {
-                            m_directAccessLocks[registryId] = -1;
+                            m_directAccessLocks[clientId] = -1;
                             success = true;
                             msg = new TextMessage(this,
                                 "DirectAccess.ExclusiveLock for " + client.Signature + " granted.",
@@ -807,18 +807,18 @@ namespace Brimerel.Prometheus.Service.Core
                         }
                         break;
                     case DirectAccessLockRequest.OperationType.Unlock:
-                        if (m_directAccessLocks.TryGetValue(registryId, out lockCounter))
+                        if (m_directAccessLocks.TryGetValue(clientId, out lockCounter))
                         {
                             if (lockCounter <= 1)
                             {
-                                m_directAccessLocks.Remove(registryId);
+                                m_directAccessLocks.Remove(clientId);
                                 msg = new TextMessage(this,
                                     "DirectAccess.Unlock for " + client.Signature + " removed (last) lock.",
                                     MessageClass.Detailed);
                             }
                             else
                             {
-                                m_directAccessLocks[registryId] = --lockCounter;
+                                m_directAccessLocks[clientId] = --lockCounter;
                                 msg = new TextMessage(this,
                                     "DirectAccess.Unlock for " + client.Signature +
                                     " removed a cooperative lock to instance count " +
@@ -835,7 +835,7 @@ namespace Brimerel.Prometheus.Service.Core
                         }
                         break;
                     case DirectAccessLockRequest.OperationType.UnlockAll:
-                        success = m_directAccessLocks.Remove(registryId);
+                        success = m_directAccessLocks.Remove(clientId);
                         if (success)
                             msg = new TextMessage(this,
                                 "DirectAccess.UnlockAll for " + client.Signature +
