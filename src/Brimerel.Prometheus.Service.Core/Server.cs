@@ -663,12 +663,12 @@ namespace Brimerel.Prometheus.Service.Core
                 var normalizedFilename = fileName.ToLowerInvariant();
 
                 // create directory if not existent yet
-                var fn = Path.GetDirectoryName(fileName);
-                if (fn != null && fn != string.Empty)
-                  Directory.CreateDirectory(fn, DefaultFile.FolderSecurity);
+                var directoryName = Path.GetDirectoryName(fileName);
+                if (directoryName != null && directoryName != string.Empty)
+                  Directory.CreateDirectory(directoryName, DefaultFile.FolderSecurity);
 
-                var c = storeTemporaryFile.Content;
-                var l = c.Length;
+                var content = storeTemporaryFile.Content;
+                var length = content.Length;
                 FileStream fileStream;
                 if (m_temporaryFiles.TryGetValue(normalizedFilename, out fileStream))
                 {
@@ -678,7 +678,7 @@ namespace Brimerel.Prometheus.Service.Core
                 fileStream = new FileStream(fileName, FileMode.Create,
                     FileSystemRights.Write,
                     FileShare.ReadWrite | FileShare.Delete, 256, FileOptions.DeleteOnClose, DefaultFile.SafeSecurity);
-                fileStream.Write(c, 0, l);
+                fileStream.Write(content, 0, length);
                 fileStream.Flush();
                 lock (m_lock)
                     if (Disposed || m_temporaryFiles == null)
