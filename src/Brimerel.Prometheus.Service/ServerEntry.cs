@@ -308,7 +308,7 @@ namespace Brimerel.Prometheus.Service
             string logPath;
             string instrumentPath;
 
-            FillSettingsFromKey(ref settings, id, out logPath, out instrumentPath);
+            FillSettingsFromKey(ref settings, id, out instrumentPath, out logPath);
 
             if (settings.BasePort == 0) return null;
 
@@ -317,7 +317,7 @@ namespace Brimerel.Prometheus.Service
                 CreateCallbacks(ref settings, dispatch);
             }
 
-            ServerEntry entry = new ServerEntry(settings, instrumentPath, logPath, instrumentStaticConfiguration);
+            ServerEntry entry = new ServerEntry(settings, logPath, instrumentPath, instrumentStaticConfiguration);
             if (dispatch != null) entry.m_subscriber = dispatch.GetNewSubscriber();
 
             return entry;
