@@ -56,24 +56,24 @@ namespace Brimerel.Prometheus.Service
                     if ((string)main.GetValue("HelpFileName") != HelpFileName) return true;
                     if ((string)main.GetValue("HlpFName") != HelpFileName) return true;
 
-                    object obj = main.GetValue("XCalVersion");
-                    if (obj != null) return true;
+                    object value = main.GetValue("XCalVersion");
+                    if (value != null) return true;
 
-                    obj = main.GetValue("FoundationVersion");
-                    if (Constants.FoundationVersionOverwrite || (obj == null || obj.ToString() != Constants.FoundationVersion))
+                    value = main.GetValue("FoundationVersion");
+                    if (Constants.FoundationVersionOverwrite || (value == null || value.ToString() != Constants.FoundationVersion))
                     {
                         return true;
                     }
 
-                    obj = main.GetValue("VirDev");
-                    bool op = ("Brimerel Exactive.Xcalibur2.x_" + serverId).Equals(obj);
-                    bool same = ("Brimerel Exactive.Xcalibur2.x_OP" + serverId).Equals(obj);
+                    value = main.GetValue("VirDev");
+                    bool inProc = ("Brimerel Exactive.Xcalibur2.x_" + serverId).Equals(value);
+                    bool outProc = ("Brimerel Exactive.Xcalibur2.x_OP" + serverId).Equals(value);
 
-                    if (Constants.VirDevOverwrite || obj == null || (!op && !same))
+                    if (Constants.VirDevOverwrite || value == null || (!inProc && !outProc))
                         return true;
 
-                    obj = main.GetValue("AppID");
-                    if (op && obj != null || same && (string)obj != OutProcAppId)
+                    value = main.GetValue("AppID");
+                    if (inProc && value != null || outProc && (string)value != OutProcAppId)
                     {
                         return true;
                     }
@@ -177,20 +177,20 @@ namespace Brimerel.Prometheus.Service
                     main.SetValue("HlpFName", HelpFileName, RegistryValueKind.String);
                     main.DeleteValue("XCalVersion", false);
 
-                    object obj = main.GetValue("FoundationVersion");
-                    if (Constants.FoundationVersionOverwrite || (obj == null || Constants.FoundationVersion != obj.ToString()))
+                    object value = main.GetValue("FoundationVersion");
+                    if (Constants.FoundationVersionOverwrite || (value == null || Constants.FoundationVersion != value.ToString()))
                     {
                         main.SetValue("FoundationVersion", Constants.FoundationVersion, RegistryValueKind.String);
                     }
 
-                    obj = main.GetValue("VirDev");
-                    bool op = ("Brimerel Exactive.Xcalibur2.x_" + serverId).Equals(obj);
-                    bool same = ("Brimerel Exactive.Xcalibur2.x_OP" + serverId).Equals(obj);
+                    value = main.GetValue("VirDev");
+                    bool inProc = ("Brimerel Exactive.Xcalibur2.x_" + serverId).Equals(value);
+                    bool outProc = ("Brimerel Exactive.Xcalibur2.x_OP" + serverId).Equals(value);
 
-                    if (Constants.VirDevOverwrite || obj == null || (!op && !same))
+                    if (Constants.VirDevOverwrite || value == null || (!inProc && !outProc))
                         main.SetValue("VirDev", Constants.VirDev + serverId, RegistryValueKind.String);
 
-                    if (op)
+                    if (inProc)
                         main.DeleteValue("AppID", false); // Is not allowed in IN PROC configuration
                     else
                         main.SetValue("AppID", OutProcAppId, RegistryValueKind.String);
