@@ -78,15 +78,15 @@ namespace Brimerel.Prometheus.Service
                         return true;
                     }
 
-                    Type configAssembleType = typeof(JanusConfigEditorInterface);
-                    if ((string)main.GetValue("CFGFileName") != configAssembleType.Assembly.Location) return true;
-                    if ((string)main.GetValue("CFGClassName") != configAssembleType.FullName + serverId) return true;
-                    Type methodAssembleType = typeof(JanusMethodEditorInterface);
-                    if ((string)main.GetValue("MEFileName") != methodAssembleType.Assembly.Location) return true;
-                    if ((string)main.GetValue("MEClassName") != methodAssembleType.FullName + serverId) return true;
-                    Type apiAssembleType = typeof(Brimerel.Prometheus.Access.InstrumentAccessContainerClr);
-                    if ((string)main.GetValue("ApiFileName_Clr2_32_V1") != apiAssembleType.Assembly.Location) return true;
-                    if ((string)main.GetValue("ApiClassName_Clr2_32_V1") != apiAssembleType.FullName) return true;
+                    Type configEditorType = typeof(JanusConfigEditorInterface);
+                    if ((string)main.GetValue("CFGFileName") != configEditorType.Assembly.Location) return true;
+                    if ((string)main.GetValue("CFGClassName") != configEditorType.FullName + serverId) return true;
+                    Type methodEditorType = typeof(JanusMethodEditorInterface);
+                    if ((string)main.GetValue("MEFileName") != methodEditorType.Assembly.Location) return true;
+                    if ((string)main.GetValue("MEClassName") != methodEditorType.FullName + serverId) return true;
+                    Type apiType = typeof(Brimerel.Prometheus.Access.InstrumentAccessContainerClr);
+                    if ((string)main.GetValue("ApiFileName_Clr2_32_V1") != apiType.Assembly.Location) return true;
+                    if ((string)main.GetValue("ApiClassName_Clr2_32_V1") != apiType.FullName) return true;
 
                     foreach (string entry in main.GetValueNames())
                     {
@@ -195,17 +195,17 @@ namespace Brimerel.Prometheus.Service
                     else
                         main.SetValue("AppID", OutProcAppId, RegistryValueKind.String);
 
-                    Type configAssembleType = typeof(JanusConfigEditorInterface);
-                    main.SetValue("CFGFileName", configAssembleType.Assembly.Location);
-                    main.SetValue("CFGClassName", configAssembleType.FullName + serverId);
+                    Type configEditorType = typeof(JanusConfigEditorInterface);
+                    main.SetValue("CFGFileName", configEditorType.Assembly.Location);
+                    main.SetValue("CFGClassName", configEditorType.FullName + serverId);
 
-                    Type methodAssembleType = typeof(JanusMethodEditorInterface);
-                    main.SetValue("MEFileName", methodAssembleType.Assembly.Location);
-                    main.SetValue("MEClassName", methodAssembleType.FullName + serverId);
+                    Type methodEditorType = typeof(JanusMethodEditorInterface);
+                    main.SetValue("MEFileName", methodEditorType.Assembly.Location);
+                    main.SetValue("MEClassName", methodEditorType.FullName + serverId);
 
-                    Type apiAssembleType = typeof(Brimerel.Prometheus.Access.InstrumentAccessContainerClr);
-                    main.SetValue("ApiFileName_Clr2_32_V1", apiAssembleType.Assembly.Location);
-                    main.SetValue("ApiClassName_Clr2_32_V1", apiAssembleType.FullName);
+                    Type apiType = typeof(Brimerel.Prometheus.Access.InstrumentAccessContainerClr);
+                    main.SetValue("ApiFileName_Clr2_32_V1", apiType.Assembly.Location);
+                    main.SetValue("ApiClassName_Clr2_32_V1", apiType.FullName);
 
                     foreach (string entry in main.GetValueNames())
                     {
@@ -840,8 +840,8 @@ namespace Brimerel.Prometheus.Service
             {
                 if (m_outProcAppId == null)
                 {
-                    Assembly ass = typeof(Manager.Com.OutProc.InstrumentServicedComponent1).Assembly;
-                    object[] attributes = ass.GetCustomAttributes(typeof(System.EnterpriseServices.ApplicationIDAttribute), false);
+                    Assembly assembly = typeof(Manager.Com.OutProc.InstrumentServicedComponent1).Assembly;
+                    object[] attributes = assembly.GetCustomAttributes(typeof(System.EnterpriseServices.ApplicationIDAttribute), false);
                     foreach (object attribute in attributes)
                     {
                         System.EnterpriseServices.ApplicationIDAttribute attr = attribute as System.EnterpriseServices.ApplicationIDAttribute;
