@@ -258,7 +258,7 @@ namespace Brimerel.Prometheus.Service
         #region Read
         public static int[] EnumRegistryIds()
         {
-            Dictionary<int, bool> list = new Dictionary<int, bool>();
+            Dictionary<int, bool> ids = new Dictionary<int, bool>();
 
             RegistryKey key = null;
             foreach (string root in new string[] { Constants.ShadowDevices, Constants.XCaliburDevices })
@@ -273,17 +273,17 @@ namespace Brimerel.Prometheus.Service
                         {
                             if (string.Equals(subKey, Constants.ServerDisplayName(1), StringComparison.InvariantCultureIgnoreCase))
                             {
-                                list[1] = true;
+                                ids[1] = true;
                             }
                             else
                             {
-                                int num;
+                                int id;
                                 if (int.TryParse(subKey.Substring("Brimerel Exactive".Length),
                                                 System.Globalization.NumberStyles.None,
                                                 System.Globalization.NumberFormatInfo.InvariantInfo,
-                                                out num))
+                                                out id))
                                 {
-                                    list[num] = true;
+                                    ids[id] = true;
                                 }
                             }
                         }
@@ -298,8 +298,7 @@ namespace Brimerel.Prometheus.Service
                 }
             }
 
-            List<int> ints = new List<int>(list.Keys);
-            return ints.ToArray();
+            return new List<int>(ids.Keys).ToArray();
         }
         internal static ServerEntry Lookup(Dispatch dispatch, int id, InstrumentStaticConfiguration instrumentStaticConfiguration)
         {
@@ -458,10 +457,10 @@ namespace Brimerel.Prometheus.Service
                 {
                     if (registryKeyVirtualDevice != null)
                     {
-                        string vid = (string)registryKeyVirtualDevice.GetValue("VirDev");
-                        if (vid == "Brimerel Exactive.Xcalibur2.x_" + m_settings.RegistryId)
+                        string virDev = (string)registryKeyVirtualDevice.GetValue("VirDev");
+                        if (virDev == "Brimerel Exactive.Xcalibur2.x_" + m_settings.RegistryId)
                             Constants.SetVirDev("Brimerel Exactive.Xcalibur2.x_");
-                        if (vid == "Brimerel Exactive.Xcalibur2.x_OP" + m_settings.RegistryId)
+                        if (virDev == "Brimerel Exactive.Xcalibur2.x_OP" + m_settings.RegistryId)
                             Constants.SetVirDev("Brimerel Exactive.Xcalibur2.x_OP");
                     }
                 }
