@@ -17,7 +17,7 @@ namespace Brimerel.Prometheus.Service.Core
     {
         private ControlSubscriber m_subscriber;
         private Server m_server;
-        private List<ControlTreeSubscriber> m_list;
+        private List<ControlTreeSubscriber> m_subscriptions;
         private ControlTreeSubscriber m_rootSubscriber;
         private ControlTreeSubscriber m_versionSubscriber;
         private ControlTreeSubscriber m_userRoleSubscriber;
@@ -36,17 +36,17 @@ namespace Brimerel.Prometheus.Service.Core
             m_subscriber = subscriber;
 
             // Subscribe to data
-            m_list = new List<ControlTreeSubscriber>();
+            m_subscriptions = new List<ControlTreeSubscriber>();
 
-            m_list.Add(new ControlTreeSubscriber(m_subscriber, ControlTreeHandle.ConsoleMessage));
+            m_subscriptions.Add(new ControlTreeSubscriber(m_subscriber, ControlTreeHandle.ConsoleMessage));
             m_versionSubscriber = new ControlTreeSubscriber(m_subscriber, ControlTreeHandle.Version);
-            m_list.Add(m_versionSubscriber);
+            m_subscriptions.Add(m_versionSubscriber);
             m_userRoleSubscriber = new ControlTreeSubscriber(m_subscriber, ControlTreeHandle.UserRole);
-            m_list.Add(m_userRoleSubscriber);
+            m_subscriptions.Add(m_userRoleSubscriber);
             m_propertiesSubscriber = new ControlTreeSubscriber(m_subscriber, ControlTreeHandle.Properties);
-            m_list.Add(m_propertiesSubscriber);
+            m_subscriptions.Add(m_propertiesSubscriber);
             m_rootSubscriber = new ControlTreeSubscriber(m_subscriber, ControlTreeHandle.Root);
-            m_list.Add(m_rootSubscriber);
+            m_subscriptions.Add(m_rootSubscriber);
 
             m_manager = new Manager(m_server, this, m_userRoleSubscriber);
         }
@@ -77,11 +77,11 @@ namespace Brimerel.Prometheus.Service.Core
 
                 m_server = null;
 
-                if (m_list != null)
+                if (m_subscriptions != null)
                 {
-                    m_list.Clear();
+                    m_subscriptions.Clear();
                 }
-                m_list = null;
+                m_subscriptions = null;
                 m_versionSubscriber = null;
                 m_userRoleSubscriber = null;
                 m_propertiesSubscriber = null;
@@ -106,8 +106,8 @@ namespace Brimerel.Prometheus.Service.Core
             if (numberOfIccConnections > 0)
             {
                 this.m_reconnect = true;
-                m_server.Unsubscribe(m_list, CallerInfo.Current);
-                m_server.Subscribe(m_list, CallerInfo.Current);
+                m_server.Unsubscribe(m_subscriptions, CallerInfo.Current);
+                m_server.Subscribe(m_subscriptions, CallerInfo.Current);
             }
             else
             {
@@ -229,12 +229,12 @@ namespace Brimerel.Prometheus.Service.Core
                 null == data.Value)
                 return;
 
-            string[] d = (data.Value ?? "").Split(new Char[] { ';' });
+            string[] fields = (data.Value ?? "").Split(new Char[] { ';' });
 
-            if (d.Length >= 5)
+            if (fields.Length >= 5)
             {
                 long id;
-                if (long.TryParse(d[0], NumberStyles.HexNumber, NumberFormatInfo.InvariantInfo, out id))
+                if (long.TryParse(fields[0], NumberStyles.HexNumber, NumberFormatInfo.InvariantInfo, out id))
                 {
                     if (id > 0 && id < 0xffffffffffff)
                         m_manager.Id = id;
@@ -284,7 +284,7 @@ namespace Brimerel.Prometheus.Service.Core
                 if (m_server.ExecuteContextMenu(m_rootSubscriber, item, "", context, CallerInfo.Current))
                 {
                     // one-time action
-                    m_list.Remove(m_rootSubscriber);
+                    m_subscriptions.Remove(m_rootSubscriber);
                     m_firstConnection = false;
                 }
             }
