@@ -584,7 +584,7 @@ namespace Brimerel.Prometheus.Service {
     /// Show the version number of this application.
     /// </summary>
     private void ShowVersion() {
-      System.Text.StringBuilder out1 = new System.Text.StringBuilder();
+      System.Text.StringBuilder sb = new System.Text.StringBuilder();
       System.Reflection.Assembly thisAssembly = typeof(Program).Assembly;
       object[] attrs = thisAssembly.GetCustomAttributes(
         typeof(System.Reflection.AssemblyConfigurationAttribute), false);
@@ -593,19 +593,19 @@ namespace Brimerel.Prometheus.Service {
         attr = attrs[0] as System.Reflection.AssemblyConfigurationAttribute;
       }
 
-      out1.Append("Configured: ");
-      out1.Append(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion);
+      sb.Append("Configured: ");
+      sb.Append(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion);
       if (attr != null) {
-        out1.Append(", ");
-        out1.Append(attr.Configuration);
+        sb.Append(", ");
+        sb.Append(attr.Configuration);
       }
-      out1.AppendLine();
+      sb.AppendLine();
 
-      out1.Append("Running: ");
-      out1.Append("2.12.0.3134");
-      out1.Append(", Release");
+      sb.Append("Running: ");
+      sb.Append("2.12.0.3134");
+      sb.Append(", Release");
 
-      System.Console.WriteLine(out1.ToString());
+      System.Console.WriteLine(sb.ToString());
     }
 
     /// <summary>
