@@ -46,9 +46,9 @@ namespace Brimerel.Prometheus.Service {
             m_serviceInstaller.Description = @"Communication service of the Exactive Series";
             foreach (var attribute in GetType().Assembly.GetCustomAttributes(false))
             {
-                if (attribute is System.Reflection.AssemblyDescriptionAttribute aTitle)
+                if (attribute is System.Reflection.AssemblyDescriptionAttribute descriptionAttribute)
                 {
-                    m_serviceInstaller.Description = aTitle.Description;
+                    m_serviceInstaller.Description = descriptionAttribute.Description;
                 }
             };
             m_serviceInstaller.Description += " " + @"by Example Instruments GmbH";
