@@ -179,7 +179,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net
       LostConnection.Handler += LostConnectionEvent;
 
       // prepare TCP-Listener
-      m_create = new CreateConnection((IOrigin) IoNode, "*", m_port, "", 0, false, commandInterpreter, m_queue, serverName);
+      m_create = new CreateConnection(IoNode, "*", m_port, "", 0, false, commandInterpreter, m_queue, serverName);
       CoreServer.Queue.Enqueue(m_create);
 
       // start thread
@@ -521,8 +521,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net
       // exception occurred?
       if (null != errorDescription)
       {
-        TextMessage notification2 = new TextMessage(CoreServer, "instrument " + m_connectionName + " server crashed: " + errorDescription, MessageClass.Error, exception);
-        CoreServer.Queue.Enqueue(notification2);
+        CoreServer.Queue.Enqueue(new TextMessage(CoreServer, "instrument " + m_connectionName + " server crashed: " + errorDescription, MessageClass.Error, exception));
       }
 
       // stay alive until all connections are dead
