@@ -52,7 +52,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.Urgent
       LostConnection.Handler += LostConnectionEvent;
 
       // create UDP-Listener
-      m_create = new CreateConnection((IOrigin) coreServer, "*", m_port, "", 0, true, this, coreServer.Queue, "Urgent");
+      m_create = new CreateConnection(coreServer, "*", m_port, "", 0, true, this, coreServer.Queue, "Urgent");
       m_coreServer.Queue.Enqueue(m_create);
     }
 
