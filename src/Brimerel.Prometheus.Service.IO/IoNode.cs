@@ -108,9 +108,8 @@ namespace Brimerel.Prometheus.Service.IO
                   break;
                case 1:
                   // queue changed
-                  foreach (Command entry in m_queue.DequeueAll())
+                  foreach (Command command in m_queue.DequeueAll())
                   {
-                     Command command = (ServiceCommand) entry;
                      command.Fire();
                      command.Revealed();
                   }
