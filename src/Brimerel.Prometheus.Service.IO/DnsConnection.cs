@@ -18,7 +18,7 @@ namespace Brimerel.Prometheus.Service.IO
          :
          base(controller, replyQueue)
       {
-         m_sendQueue = new Queue<CreateConnection>();
+         m_createQueue = new Queue<CreateConnection>();
          Socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
          m_state = State.NotStarted;
          m_pendingCreate = null;
@@ -35,7 +35,7 @@ namespace Brimerel.Prometheus.Service.IO
          // all managed stuff
          if (disposeEvenManagedStuff)
          {
-            foreach (CreateConnection createConnection in m_sendQueue)
+            foreach (CreateConnection createConnection in m_createQueue)
             {
                try
                {
@@ -48,7 +48,7 @@ namespace Brimerel.Prometheus.Service.IO
                }
             }
          }
-         m_sendQueue = null;
+         m_createQueue = null;
          // the socket
          Socket = null;
          // name resolution
@@ -144,11 +144,11 @@ namespace Brimerel.Prometheus.Service.IO
                switch (m_state)
                {
                   case State.NotStarted:
-                     if (m_sendQueue.Count == 0)
+                     if (m_createQueue.Count == 0)
                      {
                         return;
                      }
-                     m_pendingCreate = m_sendQueue.Dequeue();
+                     m_pendingCreate = m_createQueue.Dequeue();
                      m_pendingResolved = new DnsResolved(m_pendingCreate);
                      m_state = State.ResolvingLocalStart;
                      break;
@@ -221,7 +221,7 @@ namespace Brimerel.Prometheus.Service.IO
 
       public virtual void Enqueue(CreateConnection createConnection)
       {
-         m_sendQueue.Enqueue(createConnection);
+         m_createQueue.Enqueue(createConnection);
          if (m_pendingResult == null)
          {
             PendingCompleted(null);
@@ -265,7 +265,7 @@ namespace Brimerel.Prometheus.Service.IO
 
       #endregion Debugging
       #region Fields
-      private Queue<CreateConnection>    m_sendQueue;
+      private Queue<CreateConnection>    m_createQueue;
       private CreateConnection     m_pendingCreate;
       private DnsResolved m_pendingResolved;
       private State     m_state;
