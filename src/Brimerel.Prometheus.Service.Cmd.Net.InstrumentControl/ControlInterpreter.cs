@@ -21,12 +21,12 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
         private static int m_minOverallSize = 20; //overall packet must be at least this long or probably DoS.
         private TcpServer m_server;
 
-        internal ControlInterpreter(TcpServer server, long maxReply)
+        internal ControlInterpreter(TcpServer server, long maxRequest)
         {
             this.m_encoder8859_15 = Encoding.GetEncoding("ISO-8859-15");
             this.m_gluer = new TcpPacketGluer(
                 new TcpCommandDelegate(this.AnalyseWholePacket), m_minOverallSize,
-                m_posCode, m_posSize, 20, maxReply, 0);
+                m_posCode, m_posSize, 20, maxRequest, 0);
             this.m_server = server;
         }
 
@@ -36,7 +36,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
             long length = 0;
             byte[] data = packet.Data;
             int pos = (int)packet.Used;
-            Connection connection = ((ServiceCommand)packet).Connection;
+            Connection connection = packet.Connection;
 
             sane = (data.Length >= pos + m_posSize + 8); //have size position and space for timestamp
             if (sane)
@@ -65,9 +65,9 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
                         error = string.Format("Malformed IccInit packet, length={0}", length);
                         break;
                     }
-                    uint clientId = BitConverter.ToUInt32(data, pos + 20);
-                    string spareString = this.m_encoder8859_15.GetString(data, pos + 24, 16).TrimEnd('\0');
-                    command = new ControlInit(connection, netId, clientId, spareString);
+                    uint version = BitConverter.ToUInt32(data, pos + 20);
+                    string instrument = this.m_encoder8859_15.GetString(data, pos + 24, 16).TrimEnd('\0');
+                    command = new ControlInit(connection, netId, version, instrument);
                     break;
                 case InstrumentControlCode.IccStructure:
                     if (length < 24)
@@ -152,8 +152,8 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
                             error = string.Format("Malformed IccView packet, View id={0}", id);
                             break;
                         }
-                        string data1 = m_encoder.GetString(data, pos + 20, length1).TrimEnd('\0');
-                        if (data1.Length == 0 && length1 > 0)
+                        string value = m_encoder.GetString(data, pos + 20, length1).TrimEnd('\0');
+                        if (value.Length == 0 && length1 > 0)
                         {
                             error = string.Format("Malformed IccView packet, View id={0}", id);
                             break;
@@ -177,7 +177,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
                             break;
                         }
                         string data3 = m_encoder.GetString(data, pos + 28 + length1 + length2, length3).TrimEnd('\0');
-                        views.Add(new ControlTreeData(new ControlTreeSubscriber(subOwner, subHandle), status, data1, data2, data3));
+                        views.Add(new ControlTreeData(new ControlTreeSubscriber(subOwner, subHandle), status, value, data2, data3));
                         length -= 28 + length1 + length2 + length3;
                         pos += 28 + length1 + length2 + length3;
                     }

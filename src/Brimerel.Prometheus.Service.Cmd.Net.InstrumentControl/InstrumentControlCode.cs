@@ -6,7 +6,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
     /// </summary>
     public enum InstrumentControlCode
     {
-        /// <summary>IccInit "Init": client id and instrument name.</summary>
+        /// <summary>IccInit "Init": version and instrument name.</summary>
         IccInit = 0x74696e49,
         /// <summary>IccStructure "Stru": nodes of the control tree.</summary>
         IccStructure = 0x75727453,
