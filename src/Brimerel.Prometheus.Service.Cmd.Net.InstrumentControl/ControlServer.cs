@@ -76,9 +76,9 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
       // There are two cases to consider: 1) A previously promoted connection went down. The parent
       // class takes care of this case. 2) A candidate connection went down. In this case, we have
       // to handle the leftover here.
-      if ((e!=null) && (e.Command!=null) && (e.Command as ServiceCommand).Connection!=null)
+      if ((e!=null) && (e.Command!=null) && e.Command.Connection!=null)
       {
-        Connection connection = (e.Command as ServiceCommand).Connection;
+        Connection connection = e.Command.Connection;
 
         if (connection == m_newCandidate)
         {
