@@ -69,7 +69,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
         s.Append(this.GetType().Name);
         s.Append('[');
         s.Append(Id);
-        if (NetId != null) { s.Append('n'); s.Append((UInt64)(NetId ?? 0)); }
+        if (NetId != null) { s.Append('n'); s.Append(NetId ?? 0); }
         s.Append(", ");
         if (Connection != null) { s.Append(Connection.DebugString); }
         s.Append(" for ");
