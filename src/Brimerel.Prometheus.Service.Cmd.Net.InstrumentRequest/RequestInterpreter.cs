@@ -5,19 +5,19 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
 
   using Brimerel.Prometheus.IO;
 
-  using ITCI = Brimerel.Prometheus.Cmd.ICommandInterpreter;
-  using SC = Brimerel.Prometheus.Cmd.ServiceCommand;
+  using ICommandInterpreter = Brimerel.Prometheus.Cmd.ICommandInterpreter;
+  using ServiceCommand = Brimerel.Prometheus.Cmd.ServiceCommand;
   using Net = Brimerel.Prometheus.Cmd.Net;
   using Urgent = Brimerel.Prometheus.Cmd.Net.Urgent;
   using Base = Brimerel.Prometheus.Cmd.Net.Base;
-  using IRC = Brimerel.Prometheus.Service.IO.TcpCommandDelegate;
-  using IRC2 = Brimerel.Prometheus.Service.IO.TcpPacketGluer;
+  using TcpCommandDelegate = Brimerel.Prometheus.Service.IO.TcpCommandDelegate;
+  using TcpPacketGluer = Brimerel.Prometheus.Service.IO.TcpPacketGluer;
   using Internal = Brimerel.Prometheus.Cmd.Internal;
 
   /// <summary>
-  /// de-serializes <see cref="SC"/> commands from the net
+  /// de-serializes <see cref="ServiceCommand"/> commands from the net
   /// </summary>
-  internal class RequestInterpreter : ITCI
+  internal class RequestInterpreter : ICommandInterpreter
   {
     #region constants
 
@@ -46,8 +46,8 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
     internal RequestInterpreter(TcpServer server, long maxRequest)
     {
       m_encoder8859_15 = Encoding.GetEncoding(28605);
-      m_encoder = SC.Encoding;
-      m_gluer = new IRC2(AnalyseWholePacket, m_minOverallSize,
+      m_encoder = ServiceCommand.Encoding;
+      m_gluer = new TcpPacketGluer(AnalyseWholePacket, m_minOverallSize,
                           m_posCode, m_posSize,
                           sizeof(UInt32) + 2 * sizeof(UInt64), maxRequest, 0);
       m_server = server;
@@ -60,9 +60,9 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
     /// <summary>
     /// Each packet corresponds to an instrument request.
     /// An instrument request consists of the packet code, size and
-    /// a request id. The code determines the (sub-)class of the <see cref="SC"/> and
-    /// the following data is used to construct the <see cref="SC"/>. E.g. a read
-    /// <see cref="SC"/> needs a filename to be read.
+    /// a request id. The code determines the (sub-)class of the <see cref="ServiceCommand"/> and
+    /// the following data is used to construct the <see cref="ServiceCommand"/>. E.g. a read
+    /// <see cref="ServiceCommand"/> needs a filename to be read.
     /// The structure of a packet is therefore
     /// <code>
     /// {code (UInt32) | packet size (UInt64) | request id (UInt64) | command data}
@@ -75,7 +75,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
       long packetLen = 0;
       byte[] packetData = packet.Data;
       int packetOffset = (int)packet.Used;
-      Connection connection = ((SC)packet).Connection;
+      Connection connection = packet.Connection;
       sane = (packetData.Length >= packetOffset + m_posSize + sizeof(UInt64));
       if (sane)
       {
@@ -88,7 +88,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
         return;
       }
       string errorMessage = null;
-      SC command = null;
+      ServiceCommand command = null;
       InstrumentRequestCode code = (InstrumentRequestCode)BitConverter.ToUInt32(packetData, packetOffset);
       ulong requestId = BitConverter.ToUInt64(packetData, packetOffset + m_posSize + sizeof(UInt64));
       switch (code)
@@ -157,9 +157,9 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
           }
           else
           {
-            uint start = BitConverter.ToUInt32(packetData, packetOffset +
+            uint flags = BitConverter.ToUInt32(packetData, packetOffset +
                   sizeof(UInt32) + 2 * sizeof(UInt64));
-            uint stop = BitConverter.ToUInt32(packetData, packetOffset +
+            uint timestamp = BitConverter.ToUInt32(packetData, packetOffset +
                   sizeof(UInt32) + 2 * sizeof(UInt64) + sizeof(UInt32));
             int pathLen = BitConverter.ToInt32(packetData, packetOffset +
                   sizeof(UInt32) + 2 * sizeof(UInt64) + 2 * sizeof(UInt32));
@@ -187,7 +187,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
                 byte[] content = new byte[blobLen];
                 Array.Copy(packetData, packetOffset + sizeof(UInt32) + 2 * sizeof(UInt64) + sizeof(UInt32) + 2 * sizeof(UInt32) + pathLen + sizeof(UInt64),
                       content, 0, blobLen);
-                command = new RequestWrite(connection, requestId, path, start, stop, content);
+                command = new RequestWrite(connection, requestId, path, flags, timestamp, content);
               }
             }
           }
@@ -271,7 +271,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
     /// <summary>
     /// packet gluer to use to implement the interpreter interface
     /// </summary>
-    private IRC2 m_gluer;
+    private TcpPacketGluer m_gluer;
 
     /// <summary>
     /// reference to the server to enqueue de-serialized commands
