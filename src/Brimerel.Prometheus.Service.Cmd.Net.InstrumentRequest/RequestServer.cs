@@ -200,7 +200,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentRequest
 
         private void RequestReplyEvent(object sender, RequestReplyEventArgs e)
         {
-            Send(e.Command, 0x6C706552u, e.Command.RequestId, BitConverter.GetBytes((uint)e.Command.Status));
+            Send(e.Command, (uint)InstrumentRequestCode.IrcReply, e.Command.RequestId, BitConverter.GetBytes((uint)e.Command.Status));
         }
 
         private void RequestReadDoneEvent(object sender, RequestReadDoneEventArgs e)
