@@ -18,14 +18,14 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentControl
         #region Constructors and Factory-method
 
         private List<ControlTreeSubscriber> m_watchList;
-        private CallerInfo m_callerInfo;   // Currently not used.
+        private CallerInfo m_callerInfo;
 
         /// <summary>
         /// Constructor.
         /// </summary>
         /// <param name="connection">The connection interface.</param>
         /// <param name="watchList">The list of enity's to unsubscribe from.</param>
-        /// <param name="callerInfo">NOT TO BE USED.</param>
+        /// <param name="callerInfo">The caller information.</param>
         public ControlUnsubscribe(Connection connection, List<ControlTreeSubscriber> watchList, CallerInfo callerInfo) : base(connection)
         {
             m_watchList = watchList;
