@@ -26,7 +26,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 		System.Text.Encoding m_encoder8859_15;
 		System.Text.Encoding m_encoder;
 		TcpServer m_server;
-        long time;
+        long m_startTime;
 		internal DataInterpreter(TcpServer server, long maxRequest, long maxShmRequest)
 		{
 			m_encoder8859_15 = Encoding.GetEncoding(28605);
@@ -48,7 +48,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 			isOk = data.Length >= iOffset + m_posSize + 8;
 			if (isOk)
 			{
-				overallSize = 0L + m_posSize + 8 + (long)(BitConverter.ToInt64(packet.Data, iOffset + m_posSize));
+				overallSize = 0L + m_posSize + 8 + BitConverter.ToInt64(packet.Data, iOffset + m_posSize);
 				isOk = iOffset + overallSize <= packet.Data.Length
 					&& overallSize >= m_minOverallSize;
 			}
@@ -61,7 +61,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 			string err = null;
 			ServiceCommand cmd = null;
 			InstrumentDataCode ctype = (InstrumentDataCode)BitConverter.ToInt32(data, iOffset);
-			ulong requestId = (ulong)(BitConverter.ToUInt64(data, iOffset + m_posSize + 8));
+			ulong requestId = BitConverter.ToUInt64(data, iOffset + m_posSize + 8);
 			switch (ctype)
 			{
 				case InstrumentDataCode.Init:
@@ -87,13 +87,13 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 							err = String.Format("Malformed IdcStart packet, length={0}", overallSize);
 							break;
 						}
-                        string traceList = null;
+                        string nameList = null;
                         string filterList = null;
                         string timebaseList = null;
                         string ldefList = null;
-                        int pos = BitConverter.ToInt32(data, iOffset + 20);
+                        int elementCount = BitConverter.ToInt32(data, iOffset + 20);
                         int iOfs = iOffset + 24;
-                        for (int i = 0; i < pos; ++i)
+                        for (int i = 0; i < elementCount; ++i)
                         {
                             if (iOfs + 12 > overallSize + packet.Used)
                             {
@@ -115,7 +115,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                             switch ((InstrumentDataStart)BitConverter.ToInt32(data, iOfs))
                             {
                                 case InstrumentDataStart.DataNameList:
-                                    traceList = m_encoder.GetString(data, iOfs + 12, usize).TrimEnd('\0');
+                                    nameList = m_encoder.GetString(data, iOfs + 12, usize).TrimEnd('\0');
                                     break;
                                 case InstrumentDataStart.DataLdef:
                                     ldefList = m_encoder.GetString(data, iOfs + 12, usize).TrimEnd('\0');
@@ -146,8 +146,8 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                             }
                             else
                             {
-                                cmd = new DataStart(connection, requestId, traceList, filterList, timebaseList, ldefList);
-                                time = Command.GetNow();
+                                cmd = new DataStart(connection, requestId, nameList, filterList, timebaseList, ldefList);
+                                m_startTime = Command.GetNow();
                             }
                         }
 					}
@@ -201,16 +201,16 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 							break;
 						}
 						IntPtr addr = sharedMemory.Address;
-						int arrCount = Marshal.ReadInt32(addr, 20);
-						if (arrCount <= 0 || arrCount > 100 || arrCount > (overallSize - (20 + 4)) / (4 + 8))
+						int chunkCount = Marshal.ReadInt32(addr, 20);
+						if (chunkCount <= 0 || chunkCount > 100 || chunkCount > (overallSize - (20 + 4)) / (4 + 8))
 						{
 							sharedMemory.Dispose();
-							err = String.Format("Malformed IdcData packet, # elements claimed to be " + arrCount);
+							err = String.Format("Malformed IdcData packet, # elements claimed to be " + chunkCount);
 							break;
 						}
-						ScanEventChunk[] chunkList = new ScanEventChunk[arrCount];
+						ScanEventChunk[] chunkList = new ScanEventChunk[chunkCount];
 						long chunkOffset = 20 + 4;
-						for (int i = 0; i < arrCount; ++i)
+						for (int i = 0; i < chunkCount; ++i)
 						{
 							if (chunkOffset + 12 > overallSize)
 							{
