@@ -56,7 +56,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                 if(NetId != null)
                 {
                     str.Append('n');
-                    str.Append((ulong)(NetId??0));
+                    str.Append(NetId??0);
                 }
                 str.Append(", ");
                 if(Connection != null)

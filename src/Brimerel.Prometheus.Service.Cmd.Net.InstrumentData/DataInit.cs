@@ -56,7 +56,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                 if(NetId != null)
                 {
                     str.Append('n');
-                    str.Append((ulong)(NetId??0));
+                    str.Append(NetId??0);
                 }
                 str.Append(", ");
                 if(Connection != null)
@@ -71,7 +71,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                 str.Append("\" with version ");
                 str.Append(InstrumentVersion >> 16);
                 str.Append('.');
-                str.Append(InstrumentVersion & 65535);
+                str.Append(InstrumentVersion & 0xFFFF);
                 str.Append(']');
                 return str.ToString();
             }
