@@ -340,8 +340,7 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
                 VirtualMs targetMs = m_rawFile.GetMs();
                 if (targetMs.Writable)
                 {
-                    status = targetMs.Write(scan, out errorDescription);
-                    return status;
+                    return targetMs.Write(scan, out errorDescription);
                 }
 
                 return status;
@@ -369,9 +368,9 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
             {
                 ReplyStatus status = ReplyStatus.Success;
                 errorDescription = null;
-                uint count = (CoreServer.Properties.HasFirstAd ? 1u : 0) | (CoreServer.Properties.HasSecondAd ? 2u : 0);
+                uint adChannels = (CoreServer.Properties.HasFirstAd ? 1u : 0) | (CoreServer.Properties.HasSecondAd ? 2u : 0);
 
-                if (count > 0)
+                if (adChannels > 0)
                 {
                     m_analogTracesParser.Scan(analogTraceInfo);
                     if (m_analogTracesParser.Time != null)
