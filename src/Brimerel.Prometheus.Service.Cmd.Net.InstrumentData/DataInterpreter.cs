@@ -301,13 +301,13 @@ namespace Brimerel.Prometheus.Service.Cmd.Net.InstrumentData
 
 	class DataPacketGluer : TcpPacketGluer
     {
-		public DataPacketGluer(TcpCommandDelegate commandCallback, int minSize, int posCode, int posSize, int headerSize, long maxRequest, long maxShmRequest) : base(commandCallback, minSize, posCode, posSize, headerSize, maxRequest, maxShmRequest)
+		public DataPacketGluer(TcpCommandDelegate commandCallback, int minOverallSize, int posCode, int posSize, int headerSize, long maxRequest, long maxShmRequest) : base(commandCallback, minOverallSize, posCode, posSize, headerSize, maxRequest, maxShmRequest)
         {
         }
 
-		public override bool IsShmPacket(uint Code)
+		public override bool IsShmPacket(uint code)
 		{
-			if((int)Code == (int)InstrumentDataCode.Data)
+			if((int)code == (int)InstrumentDataCode.Data)
 				return true;
 			else
 				return false;

@@ -21,11 +21,11 @@ namespace Brimerel.Prometheus.Service.IO
         private int m_minSize;
         private long m_maxRequest;
 		private long m_maxShmRequest;
-		public TcpPacketGluer(TcpCommandDelegate commandCallback, int minSize, int posCode, int posSize, int headerSize, long maxRequest, long maxShmRequest)
+		public TcpPacketGluer(TcpCommandDelegate commandCallback, int minOverallSize, int posCode, int posSize, int headerSize, long maxRequest, long maxShmRequest)
 		{
 			this.m_commandCallback = commandCallback;
 
-            this.m_minOverallSize = minSize;
+            this.m_minOverallSize = minOverallSize;
             this.m_posSize = posSize;
             this.m_posCode = posCode;
             this.m_minSize = m_posSize + 8;
@@ -37,7 +37,7 @@ namespace Brimerel.Prometheus.Service.IO
 			m_maxShmRequest = maxShmRequest;
 		}
 
-		public virtual bool IsShmPacket(uint Code)
+		public virtual bool IsShmPacket(uint code)
 		{
 			return false;
 		}
